@@ -1,0 +1,1400 @@
+using System;
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using System.Runtime.ConstrainedExecution;
+using System.Runtime.InteropServices;
+using System.Security;
+using System.Threading;
+using System.Windows.Forms;
+using CrtImplementationDetails;
+
+internal static partial class Module1
+{
+	[FixedAddressValueType]
+	internal static int exitGuard;
+
+	[FixedAddressValueType]
+	internal static Progress.State atexitState;
+
+	[FixedAddressValueType]
+	internal static bool domainStarted;
+
+	[FixedAddressValueType]
+	internal static Progress.State threadExitState;
+
+	[FixedAddressValueType]
+	internal static int exitRegistered;
+
+	[FixedAddressValueType]
+	internal static Progress.State moduleState;
+
+	[FixedAddressValueType]
+	internal static Progress.State loadState;
+
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+	public static extern unsafe void* _getFiberPtrId();
+
+	[FixedAddressValueType]
+	internal static unsafe uint __exit_list_size_app_domain;
+
+	[FixedAddressValueType]
+	internal static unsafe delegate*<void>* __onexitbegin_app_domain;
+
+	[FixedAddressValueType]
+	internal static unsafe delegate*<void>* __onexitend_app_domain;
+
+	[FixedAddressValueType]
+	internal static unsafe void* cachedHandle;
+
+	[FixedAddressValueType]
+	internal static int lockDepth;
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	public static extern void _amsg_exit(int errorCode);
+
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+	public static extern void __security_init_cookie();
+
+	[DllImport("", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	public static extern void Sleep(uint milliseconds);
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	public static extern void ThrowModuleLoadException(string message, Exception innerException);
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	public static extern void ThrowModuleLoadException(string message);
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	public static extern void CallNativeRoutine();
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	public static extern void ThrowNestedModuleLoadException(Exception innerException, Exception nestedException);
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	public static extern void RegisterModuleUninitializer(EventHandler handler);
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	public static extern void _cexit();
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	public static extern void terminate();
+
+	[DllImport("", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	public static extern unsafe std.locale.facet* ConstructFacet(std.locale.facet* facet);
+
+	[DllImport("", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	public static extern unsafe NativeBlock* ConstructNativeBlock(NativeBlock* block, NativeBlock* source);
+
+	[DllImport("", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	public static extern unsafe void DestroyNativeBlock(NativeBlock* block);
+
+	[DllImport("", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	public static extern unsafe sbyte* GetNativeBlockText(NativeBlock* block);
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	public static extern unsafe void* @new(uint size);
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	public static extern unsafe void delete(void* pointer);
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	public static extern unsafe void DeleteArray(void* pointer);
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	public static extern void EnterNativeLock(int lockKind);
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	public static extern void LeaveNativeLock(int lockKind);
+
+	[DllImport("", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	public static extern unsafe std.exception* CopyException(std.exception* exception, std.exception* source);
+
+	[DllImport("", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	public static extern unsafe void DestroyException(std.exception* exception);
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	public static extern void abort();
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	public static extern unsafe void* _encode_pointer(void* pointer);
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	public static extern unsafe void* _decode_pointer(void* pointer);
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	public static extern unsafe void* _encoded_null();
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	public static extern unsafe int __FrameUnwindFilter(_EXCEPTION_POINTERS* exceptionPointers);
+
+	[DllImport("", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	public static extern unsafe NativeValue* CopyNativeValue(NativeValue* value, NativeValue* source);
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	public static extern int __CxxQueryExceptionSize();
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	public static extern unsafe int __CxxDetectRethrow(void* exceptionPointers);
+
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+	public static extern unsafe void genfurcmd(FUR_CMD_NAME command, uint value, FUR_HEADER* header);
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	public static extern unsafe void __CxxUnregisterExceptionObject(void* exceptionObject, int rethrow);
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	public static extern unsafe int __CxxExceptionFilter(void* exceptionPointers, void* type, int flags, void* handler);
+
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+	public static extern unsafe void getpacketid(FUR_CMD_NAME command, byte* packetId);
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	public static extern unsafe int __CxxRegisterExceptionObject(void* exceptionPointers, void* storage);
+
+	[DllImport("", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	public static extern unsafe sbyte* GetExceptionMessage(std.exception* exception);
+
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
+	public static extern unsafe uint parsefur(byte* buffer, uint length, FUR_DATA* data);
+
+	[DllImport("", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	public static extern unsafe NativeBlock* ConstructNativeBlock(NativeBlock* block);
+
+	[DllImport("", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	public static extern unsafe NativeBlock* ConstructNativeBlock(NativeBlock* block, sbyte* text);
+
+	[DllImport("", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	public static extern unsafe NativeBlock* AssignNativeBlock(NativeBlock* block, NativeBlock* source);
+
+	[DllImport("", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	public static extern unsafe NativeBlock* AssignNativeBlock(NativeBlock* block, sbyte* text);
+
+	[DllImport("", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	public static extern unsafe sbyte* GetNativeBlockChar(NativeBlock* block, uint index);
+
+	[DllImport("", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	public static extern unsafe uint GetNativeBlockLength(NativeBlock* block);
+
+	[DllImport("", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	public static extern unsafe uint FindInNativeBlock(NativeBlock* block, sbyte character, uint offset);
+
+	[DllImport("", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	public static extern unsafe NativeBlock* SubNativeBlock(NativeBlock* block, NativeBlock* result, uint offset, uint count);
+
+	[DllImport("", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	public static extern unsafe int CompareNativeBlock(NativeBlock* block, sbyte* text);
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	public static extern unsafe double atof(sbyte* text);
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	public static extern unsafe int atoi(sbyte* text);
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	public static extern unsafe void* memmove(void* destination, void* source, uint count);
+
+	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[SuppressUnmanagedCodeSecurity]
+	[MethodImpl(MethodImplOptions.Unmanaged)]
+	public static extern unsafe void* memcpy(void* destination, void* source, uint count);
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool IsNativeDllMainUnset()
+	{
+		// All of these compare against uint.MaxValue as the marker for a reason that was never
+		// recorded.
+		return __native_dllmain_reason != uint.MaxValue;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool IsNativeProcessAttach()
+	{
+		return __native_dllmain_reason == 1;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool IsNativeProcessDetach()
+	{
+		return __native_dllmain_reason == 0;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool IsNativeVcclrItUnset()
+	{
+		return __native_vcclrit_reason != uint.MaxValue;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool ShouldSkipNativeShutdown()
+	{
+		// Shutdown is skipped unless DllMain has recorded a reason and the other reason is still
+		// unset; even then, only process attach (1) and detach (0) let it proceed.
+		if (__native_dllmain_reason != uint.MaxValue && __native_vcclrit_reason == uint.MaxValue)
+		{
+			return __native_dllmain_reason != 1 && __native_dllmain_reason != 0;
+		}
+		return true;
+	}
+
+	internal static unsafe int KeepAliveCookie(void* cookie)
+	{
+		global::System.GC.KeepAlive(int.MaxValue);
+		return 0;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool IsNativeStartupPending()
+	{
+		// Native startup is still pending if per-process setup has not run, or native setup has
+		// neither run nor begun.
+		if (HasPerProcess() && !initializedPerProcess || HasNative() && !initializedNative && __native_startup_state == __enative_startup_state.uninitialized)
+		{
+			return true;
+		}
+		return false;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool IsExitHandled()
+	{
+		return exitHandled;
+	}
+
+	internal static void ResetExitRegistered()
+	{
+		exitRegistered = 0;
+	}
+
+	internal static void ResetExitGuard()
+	{
+		exitGuard = 0;
+	}
+
+	internal static void ResetDomainStarted()
+	{
+		domainStarted = false;
+	}
+
+	internal static void ResetModuleState()
+	{
+		moduleState = Progress.State.NotStarted;
+	}
+
+	internal static void ResetThreadExitState()
+	{
+		threadExitState = Progress.State.NotStarted;
+	}
+
+	internal static void ResetLoadState()
+	{
+		loadState = Progress.State.NotStarted;
+	}
+
+	internal static void ResetAtexitState()
+	{
+		atexitState = Progress.State.NotStarted;
+	}
+
+	internal static unsafe void ReportInitializeFailure(LanguageSupport* support)
+	{
+		SetErrorMessage((NativeHandle*)(void*)support, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+		InitializeDefaultDomain();
+	}
+
+	[DebuggerStepThrough]
+	internal static unsafe void ReportUnloadRegistrationFailure(LanguageSupport* support)
+	{
+		SetErrorMessage((NativeHandle*)(void*)support, "The C++ module failed to load during registration for the unload events.\n");
+		RegisterModuleUninitializer(OnAppDomainUnload);
+	}
+
+	internal static void RunAppExitCallback()
+	{
+		_app_exit_callback();
+	}
+
+	/// <summary>
+	/// Native runtime exit runs only when this module started the native runtime itself, after
+	/// which the startup state is reset so a later start begins from scratch.
+	/// </summary>
+	internal static unsafe int OnProcessExit(void* cookie)
+	{
+		_exit_callback();
+		initializedPerProcess = false;
+		if (nativeInitializedFromStartup)
+		{
+			_cexit();
+			__native_startup_state = __enative_startup_state.uninitialized;
+			nativeInitializedFromStartup = false;
+		}
+		initializedNative = false;
+		return 0;
+	}
+
+	[PrePrepareMethod]
+	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+	internal static void OnAppDomainUnload(object source, EventArgs arguments)
+	{
+		// The exchange on exitGuard lets only the first unload notification run the exit
+		// callbacks, even if several arrive.
+		if (exitRegistered != 0 && Interlocked.Exchange(ref exitGuard, 1) == 0)
+		{
+			// The domain count is decremented before the callback runs, but the default domain is
+			// torn down only after it, and only by the last domain to leave.
+			bool num = Interlocked.Decrement(ref domainCount) == 0;
+			_app_exit_callback();
+			if (num)
+			{
+				UninitializeDefaultDomain();
+			}
+		}
+	}
+
+	[DebuggerStepThrough]
+	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+	internal static unsafe void ReleaseLoadLockOnError(LanguageSupport* support, Exception innerException)
+	{
+		try
+		{
+			int num = Interlocked.Decrement(ref domainCount);
+			RunAppExitCallback();
+			if (num == 0)
+			{
+				UninitializeDefaultDomain();
+			}
+		}
+		catch (Exception nestedException)
+		{
+			// A failure while undoing the load is reported together with the original failure
+			// rather than hiding it.
+			ThrowNestedModuleLoadException(innerException, nestedException);
+		}
+		catch
+		{
+			ThrowNestedModuleLoadException(innerException, null);
+		}
+	}
+
+	[DebuggerStepThrough]
+	[ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
+	internal static unsafe void LoadNativeModule(LanguageSupport* support)
+	{
+		bool flag = false;
+		RuntimeHelpers.PrepareConstrainedRegions();
+		try
+		{
+			SetErrorMessage((NativeHandle*)(void*)support, "The C++ module failed to load.\n");
+			RuntimeHelpers.PrepareConstrainedRegions();
+			try
+			{
+			}
+			finally
+			{
+				// The increment and the flag are set together inside a finally block so an
+				// asynchronous abort cannot leave the count raised without the flag that tells the
+				// handlers to undo it.
+				Interlocked.Increment(ref domainCount);
+				flag = true;
+			}
+			InitializeLanguageSupport(support);
+		}
+		catch (Exception innerException)
+		{
+			// The count is only undone when it was actually raised; an exception thrown before the
+			// increment skips the release.
+			if (flag)
+			{
+				ReleaseLoadLockOnError(support, innerException);
+			}
+			ThrowModuleLoadException(GetErrorMessage((NativeHandle*)(void*)support), innerException);
+		}
+		catch
+		{
+			if (flag)
+			{
+				ReleaseLoadLockOnError(support, null);
+			}
+			ThrowModuleLoadException(GetErrorMessage((NativeHandle*)(void*)support), null);
+		}
+	}
+
+	internal static unsafe LanguageSupport* AllocateLanguageSupport(LanguageSupport* support)
+	{
+		AllocateErrorHandle((NativeHandle*)(void*)support);
+		return support;
+	}
+
+	internal static unsafe void FreeLanguageSupport(LanguageSupport* support)
+	{
+		FreeErrorHandle((NativeHandle*)(void*)support);
+	}
+
+	[DebuggerStepThrough]
+	internal static unsafe NativeHandle* AllocateErrorHandle(NativeHandle* handle)
+	{
+		// The handle is allocated with no target; SetErrorMessage later fills it with the message
+		// shown if loading fails.
+		IntPtr intPtr = (IntPtr)GCHandle.Alloc(null);
+		*(void**)handle = intPtr.ToPointer();
+		return handle;
+	}
+
+	[DebuggerStepThrough]
+	internal static unsafe void FreeErrorHandle(NativeHandle* handle)
+	{
+		// The handle is freed and the stored pointer cleared so a second free or a later read
+		// fails on null instead of reusing a released handle.
+		IntPtr intPtr = new IntPtr(*(void**)handle);
+		GCHandle gCHandle = (GCHandle)intPtr;
+		gCHandle.Free();
+		*(void**)handle = null;
+	}
+
+	[DebuggerStepThrough]
+	internal static unsafe NativeHandle* SetErrorMessage(NativeHandle* handle, string value)
+	{
+		IntPtr intPtr = new IntPtr(*(void**)handle);
+		GCHandle gCHandle = (GCHandle)intPtr;
+		gCHandle.Target = value;
+		return handle;
+	}
+
+	internal static unsafe string GetErrorMessage(NativeHandle* handle)
+	{
+		IntPtr intPtr = new IntPtr(*(void**)handle);
+		GCHandle gCHandle = (GCHandle)intPtr;
+		return (string)gCHandle.Target;
+	}
+
+	[SpecialName]
+	internal static unsafe std._Container_base_aux* AssignContainerBaseAux(std._Container_base_aux* container, std._Container_base_aux* source)
+	{
+		return container;
+	}
+
+	internal static unsafe sbyte* GetLogicErrorMessage(std.logic_error* error)
+	{
+		// The message text sits 12 bytes into the error object.
+		return GetNativeBlockText((NativeBlock*)((byte*)error + 12));
+	}
+
+	internal static unsafe sbyte* GetRuntimeErrorMessage(std.runtime_error* error)
+	{
+		return GetNativeBlockText((NativeBlock*)((byte*)error + 12));
+	}
+
+	internal static unsafe void _AtModuleExit_m(delegate*<void> function)
+	{
+		if (_atexit_m_appdomain(function) != 0)
+		{
+			abort();
+		}
+	}
+
+	internal static unsafe std._Fac_node* InitFacNode(std._Fac_node* node, std._Fac_node* next, std.locale.facet* facet)
+	{
+		*(std._Fac_node**)node = next;
+		*(std.locale.facet**)((byte*)node + 4) = facet;
+		return node;
+	}
+
+	internal static unsafe void _Fac_tidy_m()
+	{
+		std._Fac_node* ptr = null;
+		int num = 0;
+		bool flag = false;
+		RuntimeHelpers.PrepareConstrainedRegions();
+		try
+		{
+			RuntimeHelpers.PrepareConstrainedRegions();
+			try
+			{
+			}
+			finally
+			{
+				// The lock is taken inside a finally block so the flag is set only when the lock
+				// is truly held, and the outer finally releases it only in that case.
+				EnterNativeLock(num);
+				flag = true;
+			}
+			// Each node is unlinked before it is destroyed so the list head never points at freed
+			// memory.
+			while (facetListHead != null)
+			{
+				ptr = facetListHead;
+				facetListHead = *(std._Fac_node**)facetListHead;
+				DestroyFacNode(ptr, 1u);
+			}
+		}
+		finally
+		{
+			if (flag)
+			{
+				LeaveNativeLock(num);
+			}
+		}
+	}
+
+	internal static unsafe void* DestroyFacNode(std._Fac_node* node, uint flags)
+	{
+		DisposeFacNode(node);
+		if ((flags & 1) != 0)
+		{
+			delete(node);
+		}
+		return node;
+	}
+
+	internal static unsafe void RegisterFacet(std.locale.facet* facet)
+	{
+		std._Fac_node* ptr = null;
+		// The cleanup routine is registered only when the list is empty, so it is added once for
+		// the first facet rather than once per facet.
+		if (facetListHead == null)
+		{
+			_AtModuleExit_m(&_Fac_tidy_m);
+		}
+		// Each node is 8 bytes: the next pointer at offset 0 and the facet pointer at offset 4.
+		ptr = (std._Fac_node*)@new(8u);
+		bool flag = false;
+		std._Fac_node* newHead;
+		try
+		{
+			if (ptr != null)
+			{
+				*(std._Fac_node**)ptr = facetListHead;
+				*(std.locale.facet**)((byte*)ptr + 4) = facet;
+				newHead = ptr;
+			}
+			else
+			{
+				newHead = null;
+			}
+			flag = true;
+		}
+		finally
+		{
+			// The node is released only if linking it did not finish; on success it stays owned by
+			// the list until _Fac_tidy_m frees it.
+			if (!flag)
+			{
+				delete(ptr);
+			}
+		}
+		facetListHead = newHead;
+	}
+
+	[SpecialName]
+	internal static unsafe NativeRef* AssignAx(NativeRef* reference, NativeRef* source)
+	{
+		return reference;
+	}
+
+	[DebuggerStepThrough]
+	internal static unsafe ValueType GetCachedHandleValue()
+	{
+		if (cachedHandle != null)
+		{
+			IntPtr intPtr = new IntPtr(cachedHandle);
+			return (ValueType)GCHandle.FromIntPtr(intPtr);
+		}
+		return null;
+	}
+
+	[DebuggerStepThrough]
+	internal static unsafe void SetCachedHandle(object value)
+	{
+		cachedHandle = null;
+		StoreCachedHandle(value);
+	}
+
+	[DebuggerStepThrough]
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool HasCachedHandle()
+	{
+		return GetCachedHandleTarget() != null;
+	}
+
+	[DebuggerStepThrough]
+	internal static unsafe void EnsureCachedHandle()
+	{
+		// A new lock object is created only when none exists, and the nesting depth restarts at
+		// zero with it.
+		if (!HasCachedHandle())
+		{
+			object value = new object();
+			cachedHandle = null;
+			StoreCachedHandle(value);
+			lockDepth = 0;
+		}
+		lockDepth++;
+	}
+
+	[DebuggerStepThrough]
+	internal static void DecrementLockDepth()
+	{
+		lockDepth--;
+		// The shared object is cleared only when the outermost holder releases it.
+		if (lockDepth == 0)
+		{
+			ClearCachedHandle();
+		}
+	}
+
+	[DebuggerStepThrough]
+	internal static void EnterCacheLock()
+	{
+		Monitor.Enter(GetCachedHandleTarget());
+	}
+
+	[DebuggerStepThrough]
+	internal static void ExitCacheLock()
+	{
+		Monitor.Exit(GetCachedHandleTarget());
+	}
+
+	[DebuggerStepThrough]
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool TryEnterCacheLock()
+	{
+		bool result = false;
+		if (HasCachedHandle())
+		{
+			Monitor.Enter(GetCachedHandleTarget());
+			result = true;
+		}
+		return result;
+	}
+
+	[DebuggerStepThrough]
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool TryExitCacheLock()
+	{
+		bool result = false;
+		if (HasCachedHandle())
+		{
+			Monitor.Exit(GetCachedHandleTarget());
+			result = true;
+		}
+		return result;
+	}
+
+	[DebuggerStepThrough]
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static bool InitAndCheckCache()
+	{
+		EnsureCachedHandle();
+		return HasCachedHandle();
+	}
+
+	[DebuggerStepThrough]
+	internal static void ReleaseLockDepth()
+	{
+		lockDepth--;
+		if (lockDepth == 0)
+		{
+			ClearCachedHandle();
+		}
+	}
+
+	[DebuggerStepThrough]
+	internal static unsafe int _initatexit_m()
+	{
+		bool num = true;
+		int result = 0;
+		// The exit list is set up only if the shared lock object exists; otherwise this returns 0
+		// and the list stays unset.
+		if (InitAndCheckCache() == num)
+		{
+			// 128 bytes holds 32 pointer-sized entries on a 32-bit process, which is why the size
+			// is set to 32.
+			IntPtr source = Marshal.AllocHGlobal(128);
+			// The stored list pointer is encoded, so it must be decoded before use.
+			exitListBegin = (delegate*<void>*)_encode_pointer(source.ToPointer());
+			exitListEnd = exitListBegin;
+			exitListSize = 32u;
+			result = 1;
+		}
+		return result;
+	}
+
+	[DebuggerStepThrough]
+	internal static unsafe int _initatexit_app_domain()
+	{
+		bool num = true;
+		if (InitAndCheckCache() == num)
+		{
+			IntPtr source = Marshal.AllocHGlobal(128);
+			__onexitbegin_app_domain = (delegate*<void>*)_encode_pointer(source.ToPointer());
+			__onexitend_app_domain = __onexitbegin_app_domain;
+			__exit_list_size_app_domain = 32u;
+		}
+		// Unlike _initatexit_m, this returns 1 even when the list could not be set up.
+		return 1;
+	}
+
+	[DebuggerStepThrough]
+	internal static ModuleHandle GetThisModuleHandle()
+	{
+		Type type = typeof(ThisModule);
+		return type.Module.ModuleHandle;
+	}
+
+	[DebuggerStepThrough]
+	internal static unsafe delegate*<void*> ResolveMethodPointer(delegate*<void*> methodToken)
+	{
+		RuntimeMethodHandle runtimeMethodHandle = GetThisModuleHandle().ResolveMethodHandle((int)methodToken);
+		IntPtr functionPointer = runtimeMethodHandle.GetFunctionPointer();
+		return (delegate*<void*>)functionPointer.ToPointer();
+	}
+
+	/// <summary>
+	/// The window runs on a single-threaded apartment, which Windows Forms needs for its controls
+	/// and dialogs.
+	/// </summary>
+	[STAThread]
+	internal static int Main(string[] args)
+	{
+		int result = 0;
+
+		// Visual styles and text rendering must be set before the first window is created, or they
+		// have no effect.
+		Application.EnableVisualStyles();
+		Application.SetCompatibleTextRenderingDefault(false);
+		Application.Run(new MultiportFirmwareUpdate.Main());
+
+		result = 0;
+		return result;
+	}
+
+	internal static unsafe GLL* ResetGllData(GLL* gll)
+	{
+		*(double*)gll = 0.0;
+		*(double*)((byte*)gll + 8) = 0.0;
+		*(int*)((byte*)gll + 24) = 0;
+		*(sbyte*)((byte*)gll + 28) = 0;
+		return gll;
+	}
+
+	/// <summary>
+	/// Mode and fix start at 1 while the counts and dilution values start at zero.
+	/// </summary>
+	internal static unsafe GSA* ResetGsaData(GSA* gsa)
+	{
+		*(sbyte*)gsa = 0;
+		*(int*)((byte*)gsa + 4) = 1;
+		*(int*)((byte*)gsa + 8) = 1;
+		*(int*)((byte*)gsa + 652) = 0;
+		*(double*)((byte*)gsa + 656) = 0.0;
+		*(double*)((byte*)gsa + 664) = 0.0;
+		*(double*)((byte*)gsa + 672) = 0.0;
+		return gsa;
+	}
+
+	internal static unsafe GSV* ResetGsvData(GSV* gsv)
+	{
+		*(int*)((byte*)gsv + 1280) = 0;
+		*(int*)((byte*)gsv + 1284) = 0;
+		*(int*)((byte*)gsv + 1288) = 0;
+		*(int*)((byte*)gsv + 1292) = 0;
+		return gsv;
+	}
+
+	internal static unsafe RMC* ResetRmcData(RMC* rmc)
+	{
+		*(double*)((byte*)rmc + 16) = 0.0;
+		*(double*)((byte*)rmc + 24) = 0.0;
+		*(int*)((byte*)rmc + 8) = 0;
+		*(double*)((byte*)rmc + 32) = 0.0;
+		*(double*)((byte*)rmc + 40) = 0.0;
+		*(double*)((byte*)rmc + 64) = 0.0;
+		*(int*)((byte*)rmc + 48) = 1;
+		*(int*)((byte*)rmc + 52) = 1;
+		*(int*)((byte*)rmc + 56) = 1;
+		*(sbyte*)rmc = 0;
+		*(sbyte*)((byte*)rmc + 1) = 0;
+		*(sbyte*)((byte*)rmc + 2) = 0;
+		*(short*)((byte*)rmc + 4) = 0;
+		return rmc;
+	}
+
+	internal static unsafe VTG* ResetVtgData(VTG* vtg)
+	{
+		*(double*)vtg = 0.0;
+		*(double*)((byte*)vtg + 8) = 0.0;
+		*(double*)((byte*)vtg + 16) = 0.0;
+		*(sbyte*)((byte*)vtg + 24) = 0;
+		return vtg;
+	}
+
+	internal static unsafe void ResetGgaData(GGA* gga)
+	{
+		// Only the station id text at byte 60 is released here; the numeric GGA fields are left as
+		// they are.
+		DestroyNativeBlock((NativeBlock*)((byte*)gga + 60));
+	}
+
+	internal static unsafe void ResetNmeaGga(NMEA* nmea)
+	{
+		ResetGgaData((GGA*)(void*)nmea);
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static unsafe bool HasMsgFlag(NMEA* nmea, NMEA.MsgType type)
+	{
+		// Each message type owns one bit in the flag word, at the position given by its enum
+		// value.
+		bool result = (*(int*)((byte*)nmea + 2896) & (1 << (int)type)) != 0;
+		return result;
+	}
+
+	internal static unsafe void SetMsgFlag(NMEA* nmea, NMEA.MsgType type)
+	{
+		*(int*)((byte*)nmea + 2896) = *(int*)((byte*)nmea + 2896) | (1 << (int)type);
+	}
+
+	internal static unsafe void ClearMsgFlag(NMEA* nmea, NMEA.MsgType type)
+	{
+		*(int*)((byte*)nmea + 2896) = *(int*)((byte*)nmea + 2896) & ~(1 << (int)type);
+	}
+
+	internal static unsafe void ClearMsgFlags(NMEA* nmea)
+	{
+		*(int*)((byte*)nmea + 2896) = 0;
+	}
+
+	internal static unsafe uint GetGsvSequenceId(NMEA* nmea)
+	{
+		uint result = (uint)(*(int*)((byte*)nmea + 2892));
+		return result;
+	}
+
+	internal static unsafe void ClearGsvSequenceId(NMEA* nmea)
+	{
+		*(int*)((byte*)nmea + 2892) = 0;
+	}
+
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static unsafe bool IsGsvFieldSet(NMEA* nmea, NMEA.MsgType type)
+	{
+		// This reads a bit of the same word GetGsvSequenceId returns, not the message flags.
+		bool result = (*(int*)((byte*)nmea + 2892) >> (int)type & 1) != 0;
+		return result;
+	}
+
+	/// <summary>
+	/// Parses one GSV sentence into the satellite table, adding to it across the parts of a
+	/// multi-part group.
+	/// </summary>
+	internal static unsafe NMEA.MsgType ParseGsv(GSV* Obj, NativeBlock* SeparatedFields, int NumOfFields)
+	{
+		int i = 0;
+		GSV.Satellite* ptr = null;
+		int num = 0;
+		NMEA.MsgType result;
+		// Each parsed field takes 28 bytes, so field n is read at offset n times 28; fields 1, 2
+		// and 3 give the part total, this part's number and the satellite total.
+		int messageCount = atoi(GetNativeBlockText((NativeBlock*)((byte*)SeparatedFields + 28)));
+		num = atoi(GetNativeBlockText((NativeBlock*)((byte*)SeparatedFields + 56)));
+		int num2 = atoi(GetNativeBlockText((NativeBlock*)((byte*)SeparatedFields + 84)));
+		// The first part of a group resets the satellite count and records the part total and
+		// satellite total that later parts must match.
+		if (num == 1)
+		{
+			*(int*)((byte*)Obj + 1280) = messageCount;
+			*(int*)((byte*)Obj + 1288) = num2;
+			*(int*)((byte*)Obj + 1292) = 0;
+		}
+		else if (*(int*)((byte*)Obj + 1280) != messageCount || *(int*)((byte*)Obj + 1284) + 1 != num || *(int*)((byte*)Obj + 1288) != num2)
+		{
+			*(int*)((byte*)Obj + 1292) = 0;
+			return NMEA.MsgType.GSVERROR;
+		}
+		*(int*)((byte*)Obj + 1284) = num;
+		// The satellite write slot is the base of the GSV record plus the running satellite count
+		// times 16 bytes; for example a count of 5 puts the next satellite at byte 80.
+		ptr = (GSV.Satellite*)((byte*)Obj + (*(int*)((byte*)Obj + 1292) * 16));
+		// Fields 0 to 3 are the header, so satellite data starts at field 4 and every group of
+		// four fields fills one 16-byte slot: id, elevation, azimuth, then signal to noise.
+		for (i = 4; i < NumOfFields; i++)
+		{
+			switch (i % 4)
+			{
+				case 0:
+					*(int*)ptr = atoi(GetNativeBlockText((NativeBlock*)((byte*)SeparatedFields + i * 28)));
+					break;
+				case 1:
+					*(int*)((byte*)ptr + 4) = atoi(GetNativeBlockText((NativeBlock*)((byte*)SeparatedFields + i * 28)));
+					break;
+				case 2:
+					*(int*)((byte*)ptr + 8) = atoi(GetNativeBlockText((NativeBlock*)((byte*)SeparatedFields + i * 28)));
+					break;
+				case 3:
+					*(int*)((byte*)ptr + 12) = atoi(GetNativeBlockText((NativeBlock*)((byte*)SeparatedFields + i * 28)));
+					// Only a satellite with a positive id is counted; a group with id zero or an
+					// empty id field is left in its slot and overwritten by the next group.
+					if (*(int*)ptr > 0)
+					{
+						*(int*)((byte*)Obj + 1292) = *(int*)((byte*)Obj + 1292) + 1;
+						// The count wraps to zero at 80, so more than 80 satellites overwrite the
+						// earliest slots instead of running past the array.
+						if (*(int*)((byte*)Obj + 1292) >= 80)
+						{
+							*(int*)((byte*)Obj + 1292) = 0;
+						}
+						ptr = (GSV.Satellite*)((byte*)Obj + (*(int*)((byte*)Obj + 1292) * 16));
+					}
+					break;
+			}
+		}
+		// The sentence counts as complete only when the satellites collected equal the total
+		// announced in field 3; until the last part of a multi-part group arrives, this reports
+		// GSVERROR.
+		if (*(int*)((byte*)Obj + 1288) == *(int*)((byte*)Obj + 1292))
+		{
+			result = NMEA.MsgType.GSV;
+		}
+		else
+		{
+			result = NMEA.MsgType.GSVERROR;
+		}
+		return result;
+	}
+
+	internal static unsafe NMEA.MsgType ParseTxt(TXT* Obj, NativeBlock* SeparatedFields, int NumOfFields)
+	{
+		NMEA.MsgType result = NMEA.MsgType.TXT;
+		return result;
+	}
+
+	internal static unsafe GGA* AsGga(NMEA* nmea)
+	{
+		// The GGA record begins at offset 0 of the NMEA block, so the pointer is reused as is.
+		GGA* result = (GGA*)(void*)nmea;
+		return result;
+	}
+
+	internal static unsafe GLL* GetGll(NMEA* nmea)
+	{
+		// Each sentence record sits at a fixed offset inside the NMEA block; these offsets must
+		// match the native layout exactly.
+		GLL* result = (GLL*)((byte*)nmea + 88);
+		return result;
+	}
+
+	internal static unsafe GSA* GetGsa(NMEA* nmea)
+	{
+		GSA* result = (GSA*)((byte*)nmea + 776);
+		return result;
+	}
+
+	internal static unsafe GSV* GetGsv(NMEA* nmea)
+	{
+		GSV* result = (GSV*)((byte*)nmea + 1456);
+		return result;
+	}
+
+	internal static unsafe RMC* GetRmc(NMEA* nmea)
+	{
+		RMC* result = (RMC*)((byte*)nmea + 2752);
+		return result;
+	}
+
+	internal static unsafe VTG* GetVtg(NMEA* nmea)
+	{
+		VTG* result = (VTG*)((byte*)nmea + 2832);
+		return result;
+	}
+
+	internal static unsafe ZDA* GetZda(NMEA* nmea)
+	{
+		ZDA* result = (ZDA*)((byte*)nmea + 2864);
+		return result;
+	}
+
+	internal static unsafe string FormatUtcTime(NMEA* nmea)
+	{
+		NMEATime* value = (NMEATime*)(void*)nmea;
+		// The sub-second value is divided by 100 and shown as one digit, so 450 shows as ".4";
+		// values of 1000 or more would print two digits.
+		int tenths = *(short*)((byte*)value + 4) / 100;
+		sbyte second = *(sbyte*)((byte*)value + 2);
+		sbyte minute = *(sbyte*)((byte*)value + 1);
+		sbyte hour = *(sbyte*)value;
+		// Hours, minutes and seconds are padded to two digits, so 9:5:3 with 120 shows as
+		// "09:05:03.1".
+		string result = hour.ToString("D2") + ":" + minute.ToString("D2") + ":" + second.ToString("D2") + "." + tenths.ToString("D1");
+		return result;
+	}
+
+	internal static unsafe double GetLatitude(NMEA* nmea)
+	{
+		double result = *(double*)((byte*)nmea + 8);
+		return result;
+	}
+
+	internal static unsafe double GetLongitude(NMEA* nmea)
+	{
+		double result = *(double*)((byte*)nmea + 16);
+		return result;
+	}
+
+	internal static unsafe GGA.GGAQuality GetGgaQuality(NMEA* nmea)
+	{
+		GGA.GGAQuality result = (GGA.GGAQuality)(*(int*)((byte*)nmea + 24));
+		return result;
+	}
+
+	internal static unsafe int GetSatelliteCount(NMEA* nmea)
+	{
+		int result = *(int*)((byte*)nmea + 28);
+		return result;
+	}
+
+	internal static unsafe double GetHdop(NMEA* nmea)
+	{
+		double result = *(double*)((byte*)nmea + 32);
+		return result;
+	}
+
+	internal static unsafe double GetAltitude(NMEA* nmea)
+	{
+		double result = *(double*)((byte*)nmea + 40);
+		return result;
+	}
+
+	internal static unsafe double GetGeoidSeparation(NMEA* nmea)
+	{
+		double result = *(double*)((byte*)nmea + 48);
+		return result;
+	}
+
+	internal static unsafe int GetDgpsAge(NMEA* nmea)
+	{
+		int result = *(int*)((byte*)nmea + 56);
+		return result;
+	}
+
+	internal static unsafe string GetGgaStationIdText(NMEA* nmea)
+	{
+		string result = new string(GetNativeBlockText((NativeBlock*)((byte*)nmea + 60)));
+		return result;
+	}
+
+	internal static unsafe double GetGllLatitude(NMEA* nmea)
+	{
+		double result = *(double*)((byte*)nmea + 88);
+		return result;
+	}
+
+	internal static unsafe double GetGllLongitude(NMEA* nmea)
+	{
+		double result = *(double*)((byte*)nmea + 96);
+		return result;
+	}
+
+	internal static unsafe string FormatGllUtcText(NMEA* nmea)
+	{
+		NMEATime* value = (NMEATime*)((byte*)nmea + 104);
+		int tenths = *(short*)((byte*)value + 4) / 100;
+		sbyte second = *(sbyte*)((byte*)value + 2);
+		sbyte minute = *(sbyte*)((byte*)value + 1);
+		sbyte hour = *(sbyte*)value;
+		string result = hour.ToString("D2") + ":" + minute.ToString("D2") + ":" + second.ToString("D2") + "." + tenths.ToString("D1");
+		return result;
+	}
+
+	internal static unsafe GLL.GLLQuality GetGllQuality(NMEA* nmea)
+	{
+		GLL.GLLQuality result = (GLL.GLLQuality)(*(int*)((byte*)nmea + 112));
+		return result;
+	}
+
+	internal static unsafe sbyte GetGllStatus(NMEA* nmea)
+	{
+		sbyte result = *(sbyte*)((byte*)nmea + 116);
+		return result;
+	}
+
+	internal static unsafe string FormatGllFixTimeText(NMEA* nmea)
+	{
+		NMEATime* value = (NMEATime*)((byte*)nmea + 120);
+		int tenths = *(short*)((byte*)value + 4) / 100;
+		sbyte second = *(sbyte*)((byte*)value + 2);
+		sbyte minute = *(sbyte*)((byte*)value + 1);
+		sbyte hour = *(sbyte*)value;
+		string result = hour.ToString("D2") + ":" + minute.ToString("D2") + ":" + second.ToString("D2") + "." + tenths.ToString("D1");
+		return result;
+	}
+
+	internal static unsafe GSA.GSAMode GetGsaMode(NMEA* nmea)
+	{
+		GSA.GSAMode result = (GSA.GSAMode)(*(int*)((byte*)nmea + 780));
+		return result;
+	}
+
+	internal static unsafe GSA.GSAFix GetGsaFix(NMEA* nmea)
+	{
+		GSA.GSAFix result = (GSA.GSAFix)(*(int*)((byte*)nmea + 784));
+		return result;
+	}
+
+	internal static unsafe int GetGsaSatelliteCount(NMEA* nmea)
+	{
+		int result = *(int*)((byte*)nmea + 1428);
+		return result;
+	}
+
+	internal static unsafe int[] GetGsaSatelliteIds(NMEA* nmea)
+	{
+		int num = 0;
+		int[] array = null;
+		// The array length comes from the stored satellite count, so a count of zero gives an
+		// empty array and a negative count throws.
+		array = new int[*(int*)((byte*)nmea + 1428)];
+		num = 0;
+		for (; num < array.Length; num++)
+		{
+			// Satellite ids are stored as consecutive 4-byte integers starting at byte 788.
+			array[num] = *(int*)((byte*)nmea + 788 + num * 4);
+		}
+
+		var result = array;
+		return result;
+	}
+
+	internal static unsafe double GetGsaPdop(NMEA* nmea)
+	{
+		double result = *(double*)((byte*)nmea + 1432);
+		return result;
+	}
+
+	internal static unsafe double GetGsaHdop(NMEA* nmea)
+	{
+		double result = *(double*)((byte*)nmea + 1440);
+		return result;
+	}
+
+	internal static unsafe double GetGsaVdop(NMEA* nmea)
+	{
+		double result = *(double*)((byte*)nmea + 1448);
+		return result;
+	}
+
+	internal static unsafe int GetVtgCourseTrue(NMEA* nmea)
+	{
+		int result = *(int*)((byte*)nmea + 2740);
+		return result;
+	}
+
+	internal static unsafe int GetVtgCourseMagnetic(NMEA* nmea)
+	{
+		int result = *(int*)((byte*)nmea + 2744);
+		return result;
+	}
+
+	internal static unsafe int GetSatelliteId(NMEA* nmea, int Index)
+	{
+		// Each satellite takes 16 bytes from byte 1456: id, elevation, azimuth and signal to noise
+		// at offsets 0, 4, 8 and 12; Index is not range-checked.
+		int result = *(int*)((byte*)nmea + 1456 + Index * 16);
+		return result;
+	}
+
+	internal static unsafe int GetSatelliteElevation(NMEA* nmea, int Index)
+	{
+		int result = *(int*)((byte*)nmea + 1456 + Index * 16 + 4);
+		return result;
+	}
+
+	internal static unsafe int GetSatelliteAzimuth(NMEA* nmea, int Index)
+	{
+		int result = *(int*)((byte*)nmea + 1456 + Index * 16 + 8);
+		return result;
+	}
+
+	internal static unsafe int GetSatelliteSnr(NMEA* nmea, int Index)
+	{
+		int result = *(int*)((byte*)nmea + 1456 + Index * 16 + 12);
+		return result;
+	}
+
+	internal static unsafe int GetVtgSpeedKmh(NMEA* nmea)
+	{
+		int result = *(int*)((byte*)nmea + 2748);
+		return result;
+	}
+
+	internal static unsafe string FormatRmcDateTime(NMEA* nmea)
+	{
+		NMEADate* ptr = (NMEADate*)((byte*)nmea + 2800);
+		NMEATime* ptr2 = (NMEATime*)((byte*)nmea + 2752);
+		int tenths = *(short*)((byte*)ptr2 + 4) / 100;
+		sbyte second = *(sbyte*)((byte*)ptr2 + 2);
+		sbyte minute = *(sbyte*)((byte*)ptr2 + 1);
+		sbyte hour = *(sbyte*)ptr2;
+		// The date prints as the third date field, the second, then the first padded to four
+		// digits, with the first two unpadded; for example 2 and 7 with 2014 give "7/2/2014".
+		string result = (*(int*)((byte*)ptr + 8)).ToString() + "/" + (*(int*)((byte*)ptr + 4)) + "/" + (*(int*)ptr).ToString("D4") + " " + hour.ToString("D2") + ":" + minute.ToString("D2") + ":" + second.ToString("D2") + "." + tenths.ToString("D1");
+		return result;
+	}
+
+	internal static unsafe double GetRmcLatitude(NMEA* nmea)
+	{
+		double result = *(double*)((byte*)nmea + 2768);
+		return result;
+	}
+
+	internal static unsafe double GetRmcLongitude(NMEA* nmea)
+	{
+		double result = *(double*)((byte*)nmea + 2776);
+		return result;
+	}
+
+	internal static unsafe RMC.RMCQuality GetRmcQuality(NMEA* nmea)
+	{
+		RMC.RMCQuality result = (RMC.RMCQuality)(*(int*)((byte*)nmea + 2760));
+		return result;
+	}
+
+	internal static unsafe double GetRmcSpeed(NMEA* nmea)
+	{
+		double result = *(double*)((byte*)nmea + 2784);
+		return result;
+	}
+
+	internal static unsafe double GetRmcCourse(NMEA* nmea)
+	{
+		double result = *(double*)((byte*)nmea + 2792);
+		return result;
+	}
+
+	internal static unsafe double GetRmcMagneticVariation(NMEA* nmea)
+	{
+		double result = *(double*)((byte*)nmea + 2816);
+		return result;
+	}
+
+	internal static unsafe double GetVtgTrueCourse(NMEA* nmea)
+	{
+		double result = *(double*)((byte*)nmea + 2832);
+		return result;
+	}
+
+	internal static unsafe double GetVtgMagneticCourse(NMEA* nmea)
+	{
+		double result = *(double*)((byte*)nmea + 2840);
+		return result;
+	}
+
+	internal static unsafe double GetVtgSpeedKnots(NMEA* nmea)
+	{
+		double result = *(double*)((byte*)nmea + 2848);
+		return result;
+	}
+
+	internal static unsafe string FormatZdaDateTime(NMEA* nmea)
+	{
+		NMEADate* ptr = (NMEADate*)((byte*)nmea + 2872);
+		NMEATime* ptr2 = (NMEATime*)((byte*)nmea + 2864);
+		int tenths = *(short*)((byte*)ptr2 + 4) / 100;
+		sbyte second = *(sbyte*)((byte*)ptr2 + 2);
+		sbyte minute = *(sbyte*)((byte*)ptr2 + 1);
+		sbyte hour = *(sbyte*)ptr2;
+		string result = (*(int*)((byte*)ptr + 8)).ToString() + "/" + (*(int*)((byte*)ptr + 4)) + "/" + (*(int*)ptr).ToString("D4") + " " + hour.ToString("D2") + ":" + minute.ToString("D2") + ":" + second.ToString("D2") + "." + tenths.ToString("D1");
+		return result;
+	}
+}
