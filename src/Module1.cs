@@ -50,7 +50,7 @@ internal static partial class Module1
 	[FixedAddressValueType]
 	internal static int lockDepth;
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern void _amsg_exit(int errorCode);
@@ -59,234 +59,276 @@ internal static partial class Module1
 	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
 	public static extern void __security_init_cookie();
 
-	[DllImport("", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
+	[DllImport("kernel32.dll", CallingConvention = CallingConvention.StdCall, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern void Sleep(uint milliseconds);
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("msvcm90.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern void ThrowModuleLoadException(string message, Exception innerException);
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("msvcm90.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern void ThrowModuleLoadException(string message);
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("msvcm90.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern void CallNativeRoutine();
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("msvcm90.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern void ThrowNestedModuleLoadException(Exception innerException, Exception nestedException);
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("msvcm90.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern void RegisterModuleUninitializer(EventHandler handler);
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern void _cexit();
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern void terminate();
 
-	[DllImport("", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("msvcp90.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe std.locale.facet* ConstructFacet(std.locale.facet* facet);
 
-	[DllImport("", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("msvcp90.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe NativeBlock* ConstructNativeBlock(NativeBlock* block, NativeBlock* source);
 
-	[DllImport("", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
-	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
-	public static extern unsafe void DestroyNativeBlock(NativeBlock* block);
+	public static unsafe void DestroyNativeBlock(NativeBlock* block)
+	{
+		Marshal.FreeHGlobal(new IntPtr(*(sbyte**)block));
+		*(sbyte**)block = null;
+	}
 
-	[DllImport("", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
-	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
-	public static extern unsafe sbyte* GetNativeBlockText(NativeBlock* block);
+	public static unsafe sbyte* GetNativeBlockText(NativeBlock* block)
+	{
+		return *(sbyte**)block;
+	}
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe void* @new(uint size);
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe void delete(void* pointer);
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe void DeleteArray(void* pointer);
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("msvcp90.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern void EnterNativeLock(int lockKind);
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("msvcp90.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern void LeaveNativeLock(int lockKind);
 
-	[DllImport("", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe std.exception* CopyException(std.exception* exception, std.exception* source);
 
-	[DllImport("", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe void DestroyException(std.exception* exception);
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern void abort();
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe void* _encode_pointer(void* pointer);
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe void* _decode_pointer(void* pointer);
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe void* _encoded_null();
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe int __FrameUnwindFilter(_EXCEPTION_POINTERS* exceptionPointers);
 
-	[DllImport("", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("msvcp90.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe NativeValue* CopyNativeValue(NativeValue* value, NativeValue* source);
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern int __CxxQueryExceptionSize();
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe int __CxxDetectRethrow(void* exceptionPointers);
 
-	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
-	public static extern unsafe void genfurcmd(FUR_CMD_NAME command, uint value, FUR_HEADER* header);
+	/// <summary>
+	/// Fills the header of a FUR payload: packet id, command, then the value in big-endian order.
+	/// </summary>
+	public static unsafe void genfurcmd(FUR_CMD_NAME command, uint value, FUR_HEADER* header)
+	{
+		getpacketid(command, &header->PacketId);
+		header->Command = (byte)command;
+		header->Value[0] = (byte)(value >> 24);
+		header->Value[1] = (byte)(value >> 16);
+		header->Value[2] = (byte)(value >> 8);
+		header->Value[3] = (byte)value;
+	}
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe void __CxxUnregisterExceptionObject(void* exceptionObject, int rethrow);
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe int __CxxExceptionFilter(void* exceptionPointers, void* type, int flags, void* handler);
 
-	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
-	public static extern unsafe void getpacketid(FUR_CMD_NAME command, byte* packetId);
+	public static unsafe void getpacketid(FUR_CMD_NAME command, byte* packetId)
+	{
+		// Every FUR command travels in the same message id.
+		*packetId = 0xB4;
+	}
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe int __CxxRegisterExceptionObject(void* exceptionPointers, void* storage);
 
-	[DllImport("", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe sbyte* GetExceptionMessage(std.exception* exception);
 
-	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.PreserveSig | MethodImplOptions.Unmanaged)]
-	public static extern unsafe uint parsefur(byte* buffer, uint length, FUR_DATA* data);
+	/// <summary>
+	/// Reads a binary frame (A0 A2, payload length, payload, CRC, B0 B3) into data and returns the
+	/// payload length, or 0 when the frame is no FUR frame.
+	/// </summary>
+	public static unsafe uint parsefur(byte* buffer, uint length, FUR_DATA* data)
+	{
+		byte packetId;
+		getpacketid(FUR_CMD_NAME.ACK, &packetId);
+		if (length < 14 || buffer[0] != 0xA0 || buffer[1] != 0xA2 || buffer[4] != packetId)
+		{
+			return 0;
+		}
+		uint payloadLength = (uint)(buffer[2] << 8 | buffer[3]);
+		if (payloadLength + 8 != length)
+		{
+			return 0;
+		}
+		data->PacketId = buffer[4];
+		data->Command = (FUR_CMD_NAME)buffer[5];
+		data->Value = (uint)(buffer[6] << 24 | buffer[7] << 16 | buffer[8] << 8 | buffer[9]);
+		return payloadLength;
+	}
 
-	[DllImport("", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("msvcp90.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe NativeBlock* ConstructNativeBlock(NativeBlock* block);
 
-	[DllImport("", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
-	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
-	public static extern unsafe NativeBlock* ConstructNativeBlock(NativeBlock* block, sbyte* text);
+	/// <summary>
+	/// Keeps a NUL-terminated copy of the text and stores its pointer at the start of the block.
+	/// </summary>
+	public static unsafe NativeBlock* ConstructNativeBlock(NativeBlock* block, sbyte* text)
+	{
+		int length = 0;
+		while (text[length] != 0)
+		{
+			length++;
+		}
+		sbyte* copy = (sbyte*)Marshal.AllocHGlobal(length + 1).ToPointer();
+		Buffer.MemoryCopy(text, copy, length + 1, length + 1);
+		*(sbyte**)block = copy;
+		return block;
+	}
 
-	[DllImport("", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("msvcp90.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe NativeBlock* AssignNativeBlock(NativeBlock* block, NativeBlock* source);
 
-	[DllImport("", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("msvcp90.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe NativeBlock* AssignNativeBlock(NativeBlock* block, sbyte* text);
 
-	[DllImport("", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("msvcp90.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe sbyte* GetNativeBlockChar(NativeBlock* block, uint index);
 
-	[DllImport("", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("msvcp90.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe uint GetNativeBlockLength(NativeBlock* block);
 
-	[DllImport("", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("msvcp90.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe uint FindInNativeBlock(NativeBlock* block, sbyte character, uint offset);
 
-	[DllImport("", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("msvcp90.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe NativeBlock* SubNativeBlock(NativeBlock* block, NativeBlock* result, uint offset, uint count);
 
-	[DllImport("", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
+	[DllImport("msvcp90.dll", CallingConvention = CallingConvention.ThisCall, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe int CompareNativeBlock(NativeBlock* block, sbyte* text);
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe double atof(sbyte* text);
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe int atoi(sbyte* text);
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe void* memmove(void* destination, void* source, uint count);
 
-	[DllImport("", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
+	[DllImport("msvcrt.dll", CallingConvention = CallingConvention.Cdecl, SetLastError = true)]
 	[SuppressUnmanagedCodeSecurity]
 	[MethodImpl(MethodImplOptions.Unmanaged)]
 	public static extern unsafe void* memcpy(void* destination, void* source, uint count);
@@ -1057,6 +1099,117 @@ internal static partial class Module1
 	internal static unsafe NMEA.MsgType ParseTxt(TXT* Obj, NativeBlock* SeparatedFields, int NumOfFields)
 	{
 		NMEA.MsgType result = NMEA.MsgType.TXT;
+		return result;
+	}
+
+	/// <summary>
+	/// Parses one GGA sentence into the GGA record: the time, the position in degrees (south and
+	/// west negative), the fix quality, the satellites used, the dilution, the altitude, the geoid
+	/// separation, the age of the differential data and the station id.
+	/// </summary>
+	internal static unsafe NMEA.MsgType ParseGga(GGA* Obj, NativeBlock* SeparatedFields, int NumOfFields)
+	{
+		// Field 1 reads hhmmss.sss, so 092750.000 gives 9:27:50 and 0 milliseconds.
+		double time = atof(GetNativeBlockText((NativeBlock*)((byte*)SeparatedFields + 28)));
+		*(sbyte*)Obj = (sbyte)(time / 10000);
+		*(sbyte*)((byte*)Obj + 1) = (sbyte)(time / 100 % 100);
+		*(sbyte*)((byte*)Obj + 2) = (sbyte)(time % 100);
+		*(short*)((byte*)Obj + 4) = (short)Math.Round(time % 1 * 1000);
+		*(double*)((byte*)Obj + 8) = ParseDegrees((NativeBlock*)((byte*)SeparatedFields + 56), (NativeBlock*)((byte*)SeparatedFields + 84));
+		*(double*)((byte*)Obj + 16) = ParseDegrees((NativeBlock*)((byte*)SeparatedFields + 112), (NativeBlock*)((byte*)SeparatedFields + 140));
+		*(int*)((byte*)Obj + 24) = atoi(GetNativeBlockText((NativeBlock*)((byte*)SeparatedFields + 168)));
+		*(int*)((byte*)Obj + 28) = atoi(GetNativeBlockText((NativeBlock*)((byte*)SeparatedFields + 196)));
+		*(double*)((byte*)Obj + 32) = atof(GetNativeBlockText((NativeBlock*)((byte*)SeparatedFields + 224)));
+		*(double*)((byte*)Obj + 40) = atof(GetNativeBlockText((NativeBlock*)((byte*)SeparatedFields + 252)));
+		*(double*)((byte*)Obj + 48) = atof(GetNativeBlockText((NativeBlock*)((byte*)SeparatedFields + 308)));
+		*(int*)((byte*)Obj + 56) = atoi(GetNativeBlockText((NativeBlock*)((byte*)SeparatedFields + 364)));
+		ResetGgaData(Obj);
+		ConstructNativeBlock((NativeBlock*)((byte*)Obj + 60), GetNativeBlockText((NativeBlock*)((byte*)SeparatedFields + 392)));
+		NMEA.MsgType result = NMEA.MsgType.GGA;
+		return result;
+	}
+
+	/// <summary>
+	/// Turns dddmm.mmmm and its hemisphere letter into degrees; 5321.6802 N gives 53.36134.
+	/// </summary>
+	internal static unsafe double ParseDegrees(NativeBlock* Value, NativeBlock* Hemisphere)
+	{
+		double num = atof(GetNativeBlockText(Value));
+		double degrees = Math.Floor(num / 100);
+		double result = degrees + (num - degrees * 100) / 60;
+		sbyte hemisphere = *GetNativeBlockText(Hemisphere);
+		if (hemisphere == 'S' || hemisphere == 'W')
+		{
+			result = -result;
+		}
+		return result;
+	}
+
+	/// <summary>
+	/// Parses one sentence into the NMEA block. A sentence must start with '$'; its fields up to
+	/// the '*' of the checksum are split into NativeBlocks at a 28-byte stride, unused ones empty,
+	/// and handed to the parser of the sentence type, whose message flag is then set. Lines without
+	/// '$' and sentences of other types give UNKNOWN.
+	/// </summary>
+	internal static unsafe NMEA.MsgType ParseNmea(NMEA* nmea, sbyte* Sentence)
+	{
+		const int MaxFields = 40;
+		NMEA.MsgType result = NMEA.MsgType.UNKNOWN;
+		if (*Sentence != '$')
+		{
+			return result;
+		}
+		int length = 1;
+		while (Sentence[length] != 0 && Sentence[length] != '*' && Sentence[length] != '\r' && Sentence[length] != '\n')
+		{
+			length++;
+		}
+		// The text after '$' is copied with each ',' turned into the end of a field.
+		sbyte* text = stackalloc sbyte[length];
+		NativeBlock* SeparatedFields = stackalloc NativeBlock[MaxFields];
+		int NumOfFields = 0;
+		int start = 0;
+		for (int i = 1; i <= length; i++)
+		{
+			if (i < length && Sentence[i] != ',')
+			{
+				text[i - 1] = Sentence[i];
+				continue;
+			}
+			text[i - 1] = 0;
+			if (NumOfFields < MaxFields)
+			{
+				ConstructNativeBlock(SeparatedFields + NumOfFields, text + start);
+				NumOfFields++;
+			}
+			start = i;
+		}
+		for (int i = NumOfFields; i < MaxFields; i++)
+		{
+			ConstructNativeBlock(SeparatedFields + i, text + length - 1);
+		}
+		// The sentence type is the end of the address field, such as GSV in GPGSV.
+		string address = new string(GetNativeBlockText(SeparatedFields));
+		if (address.EndsWith("GGA"))
+		{
+			result = ParseGga(AsGga(nmea), SeparatedFields, NumOfFields);
+		}
+		else if (address.EndsWith("GSV"))
+		{
+			result = ParseGsv(GetGsv(nmea), SeparatedFields, NumOfFields);
+		}
+		else if (address.EndsWith("TXT"))
+		{
+			result = ParseTxt(null, SeparatedFields, NumOfFields);
+		}
+		if (result != NMEA.MsgType.UNKNOWN)
+		{
+			SetMsgFlag(nmea, result);
+		}
+		for (int i = 0; i < MaxFields; i++)
+		{
+			DestroyNativeBlock(SeparatedFields + i);
+		}
 		return result;
 	}
 
