@@ -6,6 +6,9 @@ using System.Windows.Forms;
 using System.ComponentModel;
 using System.Drawing;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO.Compression;
+using System.Text;
 using MPClassNameSpace;
 
 namespace MultiportFirmwareUpdate
@@ -78,6 +81,10 @@ namespace MultiportFirmwareUpdate
         //Firmware File
         FirmwareType SourceFirmwareType;
         string SourceFirmwareVersionString;
+        int SourcePatchCrc;
+
+        // How long a worker waits for the receiver to answer.
+        const int AnswerTimeoutMs = 3000;
 
         uint VisibleErrorCnt = 0;
 
@@ -133,6 +140,36 @@ namespace MultiportFirmwareUpdate
         {
             public int Svid;
             public int CNR;
+        }
+
+        public Main()
+        {
+            InitializeComponent();
+
+            ControlPanelList = new UpdateControlPanel[10];
+            TrdParaList = new TrdPara[10];
+
+            SetRefDevStatusDelegate = new SetRefDevStatus(SetRefDevStatusMethod);
+            PanelStatusDelegate = new PanelStatus(SetPanelStatus);
+            PanelProgressDelegate = new PanelProgress(SetPanelProgress);
+            PanelMessageDelegate = new PanelMessage(SetPanelMessage);
+            PanelColorDelegate = new PanelColor(SetPanelColor);
+
+            LoadApplicationSetting();
+
+            // Selecting the saved rate sets FirmwareBaud through the list's change handler.
+            MultiFirmwareUpdateSetting mySetting = new MultiFirmwareUpdateSetting();
+            comboBoxFirmwareBaud.SelectedItem = mySetting.FirmwareBaudrate.ToString();
+            // Connect reads the reference baud from the list's selection.
+            comboBoxRefDeviceBaud.SelectedItem = "115200";
+
+            SREC_ID = Encoding.ASCII.GetBytes("S0");
+            YMODEM_ID = new byte[] { 0x43 };
+            FWUP_ID = Encoding.ASCII.GetBytes("FWUP");
+
+            // The first panel goes below the file row.
+            ControlPanelyOffset = textBoxFilePath.Bottom + 10;
+            AddControlPanel();
         }
 
         /// <summary>
@@ -548,6 +585,178 @@ namespace MultiportFirmwareUpdate
             }
             return (crc & 0xffff);
         }
+
+        /// <summary>
+        /// Unpacks a packed firmware file (gzip: FWUP_ID, type, version ended by 0, for MASTER the
+        /// loader length and the S-record loader, then the image) and builds the packets ready to
+        /// send. MASTER: the loader's lines and the YMODEM blocks of the image; PATCH: the FUR DATA
+        /// frames of the image. A refused file leaves the loaded packets as they were.
+        /// </summary>
+        bool ImportFirmwareFile(string FileName, ref string message)
+        {
+            byte[] buffer;
+            int Len;
+            int pos;
+            FirmwareType type;
+            string version;
+            byte[][] presend = null;
+            List<byte[]> packets = new List<byte[]>();
+            int crc = 0;
+
+            try
+            {
+                byte[] packed = File.ReadAllBytes(FileName);
+                // A gzip file starts with 1F 8B and ends with the unpacked length.
+                if (packed.Length < 18 || packed[0] != 0x1F || packed[1] != 0x8B)
+                {
+                    message = "Not a packed firmware file: " + FileName;
+                    return false;
+                }
+                buffer = new byte[BitConverter.ToInt32(packed, packed.Length - 4) + 100];
+                using (GZipStream stream = new GZipStream(new MemoryStream(packed), CompressionMode.Decompress))
+                {
+                    Len = ReadAllBytesFromStream(stream, buffer);
+                }
+                if (Len <= FWUP_ID.Length || !MatchBytes(buffer, 0, FWUP_ID))
+                {
+                    message = "Not a packed firmware file: " + FileName;
+                    return false;
+                }
+                type = (FirmwareType)buffer[FWUP_ID.Length];
+                if (type != FirmwareType.MASTER && type != FirmwareType.PATCH)
+                {
+                    message = "No routine flashes a firmware file of type " + type;
+                    return false;
+                }
+                pos = FWUP_ID.Length + 1;
+                int end = Array.IndexOf(buffer, (byte)0, pos, Len - pos);
+                version = Encoding.ASCII.GetString(buffer, pos, end - pos);
+                pos = end + 1;
+
+                if (type == FirmwareType.MASTER)
+                {
+                    int LoaderLen = BitConverter.ToInt32(buffer, pos);
+                    pos += 4;
+                    if (!MatchBytes(buffer, pos, SREC_ID))
+                    {
+                        message = "The boot loader is missing in " + FileName;
+                        return false;
+                    }
+                    // Each loader line keeps its line end.
+                    List<byte[]> lines = new List<byte[]>();
+                    for (int i = pos; i < pos + LoaderLen; )
+                    {
+                        int lineEnd = Array.IndexOf(buffer, (byte)'\n', i, pos + LoaderLen - i);
+                        if (lineEnd < 0)
+                        {
+                            lineEnd = pos + LoaderLen - 1;
+                        }
+                        byte[] line = new byte[lineEnd + 1 - i];
+                        Array.Copy(buffer, i, line, 0, line.Length);
+                        lines.Add(line);
+                        i = lineEnd + 1;
+                    }
+                    presend = lines.ToArray();
+                    pos += LoaderLen;
+
+                    // Block 0 carries the file name and the image length, the others the image.
+                    byte[] info = Encoding.ASCII.GetBytes(Path.GetFileName(FileName) + "\0" + (Len - pos) + "\0");
+                    packets.Add(BuildYmodemBlock(0, info, 0, info.Length, 0));
+                    for (int n = 0; n * FirmwareMaxPacketLen < Len - pos; n++)
+                    {
+                        packets.Add(BuildYmodemBlock(n + 1, buffer, pos + n * FirmwareMaxPacketLen, Math.Min(FirmwareMaxPacketLen, Len - pos - n * FirmwareMaxPacketLen), 0x1A));
+                    }
+                }
+                else
+                {
+                    for (int n = 0; n * PatchFirmwareMaxPacketLen < Len - pos; n++)
+                    {
+                        packets.Add(BuildFurFrame(FUR_CMD_NAME.DATA, (uint)n, buffer, pos + n * PatchFirmwareMaxPacketLen, Math.Min(PatchFirmwareMaxPacketLen, Len - pos - n * PatchFirmwareMaxPacketLen)));
+                    }
+                    crc = CalCrc(buffer, pos, Len - pos);
+                }
+            }
+            catch (Exception e)
+            {
+                message = "Not a packed firmware file: " + FileName + " (" + e.Message + ")";
+                return false;
+            }
+
+            SourceFirmwareType = type;
+            SourceFirmwareVersionString = version;
+            SourcePatchCrc = crc;
+            PresendPackets = presend;
+            FirmwarePackets = packets.ToArray();
+            return true;
+        }
+
+        bool MatchBytes(byte[] buffer, int offset, byte[] id)
+        {
+            for (int i = 0; i < id.Length; i++)
+            {
+                if (buffer[offset + i] != id[i])
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Builds a YMODEM block: STX, the block number and its complement (the AdditionalOffset
+        /// bytes), FirmwareMaxPacketLen bytes of data filled up with Padding, CalCrc of the data.
+        /// </summary>
+        byte[] BuildYmodemBlock(int Number, byte[] Data, int Offset, int Count, byte Padding)
+        {
+            byte[] block = new byte[1 + AdditionalOffset + FirmwareMaxPacketLen + 2];
+
+            block[0] = 0x02;
+            block[1] = (byte)Number;
+            block[2] = (byte)~Number;
+            for (int i = Count; i < FirmwareMaxPacketLen; i++)
+            {
+                block[1 + AdditionalOffset + i] = Padding;
+            }
+            Array.Copy(Data, Offset, block, 1 + AdditionalOffset, Count);
+            int crc = CalCrc(block, 1 + AdditionalOffset, FirmwareMaxPacketLen);
+            block[block.Length - 2] = (byte)(crc >> 8);
+            block[block.Length - 1] = (byte)crc;
+            return block;
+        }
+
+        /// <summary>
+        /// Builds a FUR frame: A0 A2, the payload length, the payload (the header from genfurcmd,
+        /// for DATA then the data length in the AdditionalOffset bytes and the data), CalCrc of the
+        /// payload, B0 B3. Numbers are big-endian.
+        /// </summary>
+        unsafe byte[] BuildFurFrame(FUR_CMD_NAME Command, uint Value, byte[] Data, int Offset, int Count)
+        {
+            FUR_HEADER header;
+            int PayloadLen = sizeof(FUR_HEADER) + (Data == null ? 0 : AdditionalOffset + Count);
+            byte[] frame = new byte[PayloadLen + 8];
+
+            Module1.genfurcmd(Command, Value, &header);
+            frame[0] = 0xA0;
+            frame[1] = 0xA2;
+            frame[2] = (byte)(PayloadLen >> 8);
+            frame[3] = (byte)PayloadLen;
+            for (int i = 0; i < sizeof(FUR_HEADER); i++)
+            {
+                frame[4 + i] = ((byte*)&header)[i];
+            }
+            if (Data != null)
+            {
+                frame[4 + sizeof(FUR_HEADER)] = (byte)(Count >> 8);
+                frame[5 + sizeof(FUR_HEADER)] = (byte)Count;
+                Array.Copy(Data, Offset, frame, 4 + sizeof(FUR_HEADER) + AdditionalOffset, Count);
+            }
+            int crc = CalCrc(frame, 4, PayloadLen);
+            frame[PayloadLen + 4] = (byte)(crc >> 8);
+            frame[PayloadLen + 5] = (byte)crc;
+            frame[PayloadLen + 6] = 0xB0;
+            frame[PayloadLen + 7] = 0xB3;
+            return frame;
+        }
         /*========================================================================*/
         /*= ConnectToReferenceDevice													 	=*/
         /*========================================================================*/
@@ -604,6 +813,307 @@ namespace MultiportFirmwareUpdate
                 return false;
             }
             return true;
+        }
+
+        /// <summary>
+        /// Reads NMEA from the reference receiver while Proceed. After each complete GSV group the
+        /// reference list is replaced with the satellites it holds, and their count is shown.
+        /// </summary>
+        void ReadReferenceDevice(object obj)
+        {
+            RefDevRunTimePara para = (RefDevRunTimePara)obj;
+            MPClass nmea = new MPClass();
+            string line;
+
+            // A read gives up after a second, so that a cleared Proceed is seen.
+            para.Port.ReadTimeout = 1000;
+            while (para.Proceed)
+            {
+                try
+                {
+                    line = para.Port.ReadLine();
+                }
+                catch (TimeoutException)
+                {
+                    continue;
+                }
+                if (nmea.Parse(line) == NMEA.MsgType.GSV)
+                {
+                    System.Collections.ArrayList list = new System.Collections.ArrayList();
+                    for (int i = 0; i < nmea.SatelliteCount; i++)
+                    {
+                        SVInfo sv = new SVInfo();
+                        sv.Svid = nmea.GetSatelliteId(i);
+                        sv.CNR = nmea.GetSatelliteSnr(i);
+                        list.Add(sv);
+                    }
+                    waitSetting.CompareCNR_RefDevSVList = list;
+                    // BeginInvoke, because DisconnectRevDev waits for this thread on the UI thread.
+                    this.BeginInvoke(SetRefDevStatusDelegate, list.Count == 0 ? Color.Red : Color.Green, list.Count + " SV");
+                }
+            }
+        }
+
+        void FlashFirmwareTrd(object obj)
+        {
+            RunFlashTrd((TrdPara)obj, SendMasterFirmware);
+        }
+
+        void FlashPatchsFirmwareTrd(object obj)
+        {
+            RunFlashTrd((TrdPara)obj, SendPatchFirmware);
+        }
+
+        /// <summary>
+        /// Runs one panel's transfer on its own port and FIFOStream, then the verification, and
+        /// reports the outcome; a failure is a message that starts with "Error".
+        /// </summary>
+        void RunFlashTrd(TrdPara t, Action<TrdPara, SerialPort, FIFOStream> Send)
+        {
+            string message;
+            SerialPort port = new SerialPort(t.PortName, t.Baudrate);
+
+            try
+            {
+                port.Open();
+                FIFOStream fifo = new FIFOStream(0x4000, DevConfigs.ReceiverBrand.AGN900);
+                // The FIFO asks for data whenever it runs low; what the port holds is moved in.
+                fifo.LowBuffer += delegate
+                {
+                    int count = Math.Min(port.BytesToRead, fifo.Length - fifo.Count - 1);
+                    if (count > 0)
+                    {
+                        byte[] data = new byte[count];
+                        count = port.Read(data, 0, count);
+                        fifo.Write(data, 0, count);
+                    }
+                };
+                fifo.SendCommandEvent += port.Write;
+                fifo.ReadTimeout = 500;
+
+                this.Invoke(PanelColorDelegate, t.PanelID, Color.Orange);
+                this.Invoke(PanelProgressDelegate, t.PanelID, 0.0);
+                Send(t, port, fifo);
+                VerifyReceiver(t, fifo);
+                message = "Completed";
+            }
+            catch (Exception e)
+            {
+                message = e.Message.StartsWith("Error") ? e.Message : "Error: " + e.Message;
+            }
+            finally
+            {
+                port.Close();
+            }
+
+            this.Invoke(PanelMessageDelegate, t.PanelID, message);
+            this.Invoke(PanelColorDelegate, t.PanelID, message.StartsWith("Error") ? Color.Red : Color.Green);
+            this.Invoke(PanelStatusDelegate, t.PanelID, UpdateControlPanel.ButtonState.ControlStart);
+        }
+
+        /// <summary>
+        /// MASTER: ENTER with FirmwareBaud, the loader lines at that baud, each answered by ACK, then
+        /// the YMODEM blocks once the loader sends YMODEM_ID (a NAK sends the block again), EOT, and
+        /// the port back at the panel's baud.
+        /// </summary>
+        void SendMasterFirmware(TrdPara t, SerialPort port, FIFOStream fifo)
+        {
+            byte[][] presend = PresendPackets;
+            byte[][] packets = FirmwarePackets;
+
+            this.Invoke(PanelMessageDelegate, t.PanelID, "Starting the boot loader");
+            byte[] enter = BuildFurFrame(FUR_CMD_NAME.ENTER, FirmwareBaud, null, 0, 0);
+            fifo.SendCmd(enter, 0, enter.Length);
+            if (WaitFurAnswer(t, fifo).Command != FUR_CMD_NAME.ACK)
+            {
+                throw new Exception("Error: the receiver refused to start its boot loader");
+            }
+            port.BaudRate = (int)FirmwareBaud;
+            fifo.DiscardInBuffer();
+
+            foreach (byte[] line in presend)
+            {
+                WaitWhilePaused(t);
+                fifo.SendCmd(line, 0, line.Length);
+                WaitByte(t, fifo, 0x06);
+            }
+            WaitByte(t, fifo, YMODEM_ID);
+
+            this.Invoke(PanelMessageDelegate, t.PanelID, "Writing the firmware");
+            for (int i = 0; i < packets.Length; i++)
+            {
+                do
+                {
+                    WaitWhilePaused(t);
+                    fifo.SendCmd(packets[i], 0, packets[i].Length);
+                } while (WaitByte(t, fifo, 0x06, 0x15) != 0x06);
+                this.Invoke(PanelProgressDelegate, t.PanelID, (double)(i + 1) / packets.Length);
+            }
+            fifo.SendCmd(new byte[] { 0x04 }, 0, 1);
+            WaitByte(t, fifo, 0x06);
+            port.BaudRate = t.Baudrate;
+        }
+
+        /// <summary>
+        /// PATCH: the DATA frames, each answered by ACK (a NAK sends it again), then END with the
+        /// CRC of the whole patch, which the receiver answers with NAK when its CRC differs.
+        /// </summary>
+        void SendPatchFirmware(TrdPara t, SerialPort port, FIFOStream fifo)
+        {
+            byte[][] packets = FirmwarePackets;
+
+            this.Invoke(PanelMessageDelegate, t.PanelID, "Writing the patch");
+            for (int i = 0; i < packets.Length; i++)
+            {
+                do
+                {
+                    WaitWhilePaused(t);
+                    fifo.SendCmd(packets[i], 0, packets[i].Length);
+                } while (WaitFurAnswer(t, fifo).Command != FUR_CMD_NAME.ACK);
+                this.Invoke(PanelProgressDelegate, t.PanelID, (double)(i + 1) / packets.Length);
+            }
+            byte[] end = BuildFurFrame(FUR_CMD_NAME.END, (uint)SourcePatchCrc, null, 0, 0);
+            fifo.SendCmd(end, 0, end.Length);
+            if (WaitFurAnswer(t, fifo).Command != FUR_CMD_NAME.ACK)
+            {
+                throw new Exception("Error: CRC mismatch, the receiver refused the patch");
+            }
+        }
+
+        /// <summary>
+        /// Checks the flashed receiver within waitSetting.timeoutSec: WaitPositionFix waits for a GGA
+        /// with a fix; CompareCNR_WithRef waits for a GSV group in which CompareCNR_MatchCnt
+        /// satellites are in the reference list with an SNR within CompareCNR_MaxDeviation_dBm.
+        /// </summary>
+        void VerifyReceiver(TrdPara t, FIFOStream fifo)
+        {
+            bool fix = !waitSetting.WaitPositionFix;
+            bool cnr = !waitSetting.CompareCNR_WithRef;
+            MPClass nmea = new MPClass();
+            Stopwatch watch = Stopwatch.StartNew();
+
+            if (!fix || !cnr)
+            {
+                this.Invoke(PanelMessageDelegate, t.PanelID, "Verifying");
+            }
+            while (!fix || !cnr)
+            {
+                if (watch.ElapsedMilliseconds > waitSetting.timeoutSec * 1000L)
+                {
+                    throw new Exception(!fix ? "Error: no position fix" : "Error: SNR differs from the reference receiver");
+                }
+                WaitWhilePaused(t);
+                byte[] line;
+                try
+                {
+                    line = fifo.ReadLine();
+                }
+                catch (TimeoutException)
+                {
+                    continue;
+                }
+                NMEA.MsgType type = nmea.Parse(Encoding.ASCII.GetString(line));
+                if (type == NMEA.MsgType.GGA && nmea.Quality != GGA.GGAQuality.Invalid)
+                {
+                    fix = true;
+                }
+                else if (type == NMEA.MsgType.GSV && CountReferenceMatches(nmea) >= waitSetting.CompareCNR_MatchCnt)
+                {
+                    cnr = true;
+                }
+            }
+        }
+
+        int CountReferenceMatches(MPClass nmea)
+        {
+            int matches = 0;
+            System.Collections.ArrayList reference = waitSetting.CompareCNR_RefDevSVList;
+
+            for (int i = 0; i < nmea.SatelliteCount; i++)
+            {
+                foreach (SVInfo sv in reference)
+                {
+                    if (sv.Svid == nmea.GetSatelliteId(i) && Math.Abs(sv.CNR - nmea.GetSatelliteSnr(i)) <= waitSetting.CompareCNR_MaxDeviation_dBm)
+                    {
+                        matches++;
+                    }
+                }
+            }
+            return matches;
+        }
+
+        /// <summary>
+        /// Waits for one of the Expected bytes from the boot loader and returns it; other bytes are
+        /// passed over.
+        /// </summary>
+        int WaitByte(TrdPara t, FIFOStream fifo, params byte[] Expected)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+
+            while (watch.ElapsedMilliseconds < AnswerTimeoutMs)
+            {
+                CheckStop(t);
+                try
+                {
+                    int b = fifo.ReadByte();
+                    if (Array.IndexOf(Expected, (byte)b) >= 0)
+                    {
+                        return b;
+                    }
+                }
+                catch (TimeoutException)
+                {
+                }
+            }
+            throw new TimeoutException("Error: no answer from the receiver");
+        }
+
+        /// <summary>
+        /// Waits for the receiver's ACK or NAK frame; NMEA and other frames are passed over.
+        /// </summary>
+        unsafe FUR_DATA WaitFurAnswer(TrdPara t, FIFOStream fifo)
+        {
+            FUR_DATA data;
+            Stopwatch watch = Stopwatch.StartNew();
+
+            while (watch.ElapsedMilliseconds < AnswerTimeoutMs)
+            {
+                CheckStop(t);
+                byte[] line;
+                try
+                {
+                    line = fifo.ReadLine();
+                }
+                catch (TimeoutException)
+                {
+                    continue;
+                }
+                fixed (byte* p = line)
+                {
+                    if (Module1.parsefur(p, (uint)line.Length, &data) != 0 && (data.Command == FUR_CMD_NAME.ACK || data.Command == FUR_CMD_NAME.NAK))
+                    {
+                        return data;
+                    }
+                }
+            }
+            throw new TimeoutException("Error: no answer from the receiver");
+        }
+
+        void WaitWhilePaused(TrdPara t)
+        {
+            while (t.Pause && !t.Stop)
+            {
+                Thread.Sleep(100);
+            }
+            CheckStop(t);
+        }
+
+        void CheckStop(TrdPara t)
+        {
+            if (t.Stop)
+            {
+                throw new Exception("Error: stopped");
+            }
         }
 
         /// <summary>

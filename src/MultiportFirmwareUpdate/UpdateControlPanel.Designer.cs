@@ -122,6 +122,7 @@ namespace MultiportFirmwareUpdate
             this.Controls.Add(this.comboBoxBaudrate);
             this.Controls.Add(this.progressBarStatus);
             this.Controls.Add(this.buttonStart);
+            this.Controls.Add(this.buttonStop);
             this.Name = "UpdateControlPanel";
             this.Text = "UpdateControlPanel";
             
