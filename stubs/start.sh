@@ -37,9 +37,11 @@ done
 if [ $# -eq 0 ]; then
     set -- --fix 1 --sv 3:42,6:38,11:35,14:40,19:31,22:44,28:29,32:36
 fi
-mono "$RX" $DIR/receiver "$@" --out $DIR/flashed.bin > $DIR/receiver.log 2>&1 & PIDS="$PIDS $!"
-mono "$RX" $DIR/reference --fix 1 --sv 3:43,6:37,11:36,14:41,19:30,22:43,28:30,32:37 > $DIR/reference.log 2>&1 & PIDS="$PIDS $!"
-echo "stand-ins: /dev/ttyUSB0 receiver, /dev/ttyUSB1 reference; logs and flashed.bin in $DIR"
+# the panel takes whichever port answers first, so each stand-in records its own flash
+mono "$RX" $DIR/receiver "$@" --out $DIR/flashed-ttyUSB0.bin > $DIR/receiver.log 2>&1 & PIDS="$PIDS $!"
+mono "$RX" $DIR/reference --fix 1 --sv 3:43,6:37,11:36,14:41,19:30,22:43,28:30,32:37 \
+    --out $DIR/flashed-ttyUSB1.bin > $DIR/reference.log 2>&1 & PIDS="$PIDS $!"
+echo "stand-ins: /dev/ttyUSB0 receiver, /dev/ttyUSB1 reference; logs and flashed-PORT.bin in $DIR"
 
 [ -e "$EXE" ] || { echo "start.sh: $EXE missing"; exit 1; }
 # started in the background and waited for, so that a signal to this script reaches the trap
