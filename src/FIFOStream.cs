@@ -107,6 +107,7 @@ public class FIFOStream : IDisposable
 
     public void Close() {
         OnStreamClosed(this, null);
+        ReadWriteMut.Close();
     }
 
     public void DiscardInBuffer() {
@@ -197,8 +198,12 @@ public class FIFOStream : IDisposable
 
         // Wait while no char to Read
         int pfstart = Environment.TickCount;
-        // Polls every 20 ms and keeps raising LowBuffer so the producer refills the buffer.
+        // Polls every 20 ms and keeps raising LowBuffer so the producer refills the buffer, until
+        // EndWrite or EndRead ends the stream.
         while (m_Count == 0) {
+            if (m_EndOfStream) {
+                return -1;
+            }
             Thread.Sleep(20);
             if (m_ReadTimeout > 0 && (Environment.TickCount - pfstart > m_ReadTimeout)) {
                 throw new TimeoutException("ReadByte Timeout");
@@ -341,6 +346,13 @@ public class FIFOStream : IDisposable
                         i++;
                     }
 
+                    // Text with no '\n' that fills the buffer leaves the writer no room to add
+                    // one, so it is returned as a line of its own.
+                    if (lineBuffer == null && m_Count >= InternalBuf.Length - 1) {
+                        lineBuffer = new Byte[m_Count];
+                        Read(lineBuffer, 0, m_Count);
+                    }
+
                     ReadWriteMut.ReleaseMutex();
 
                     // If the scan hit the array end, the next pass resumes from index 0.
@@ -390,7 +402,7 @@ public class FIFOStream : IDisposable
         ReadPos = 0;
         if (m_Count > tmp.Length) m_Count = tmp.Length;
 
-        WritePos = m_Count;
+        WritePos = m_Count % tmp.Length;
         InternalBuf = tmp;
         ReadWriteMut.ReleaseMutex();
     }

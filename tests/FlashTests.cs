@@ -1,6 +1,9 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using MultiportFirmwareUpdate;
 using Xunit;
@@ -92,5 +95,28 @@ public class FlashTests
             Assert.Equal(Color.Red, ((Label)Get(panel, "labelStatusColor")).ForeColor);
             Assert.Contains(message, ((TextBox)Get(main, "textBoxSummary")).Text);
         }
+    }
+
+    [Fact]
+    public void FifoReaderWaitingOnAnEmptyBufferGetsTheEndOfTheStream()
+    {
+        FIFOStream fifo = new FIFOStream(16, DevConfigs.ReceiverBrand.AGN900);
+        Task<int> read = Task.Run(() => fifo.ReadByte());
+        Thread.Sleep(100);
+        fifo.EndWrite();
+        Assert.True(read.Wait(2000), "ReadByte still waits");
+        Assert.Equal(-1, read.Result);
+    }
+
+    [Fact]
+    public void FifoTextWithNoLineEndThatFillsTheBufferIsReadAsALine()
+    {
+        // 15 bytes in 16, as full as the workers' LowBuffer handler fills it.
+        FIFOStream fifo = new FIFOStream(16, DevConfigs.ReceiverBrand.AGN900);
+        byte[] text = Encoding.ASCII.GetBytes("$GPTXT,01,01,02");
+        fifo.Write(text, 0, text.Length);
+        fifo.ReadTimeout = 500;
+        Assert.Equal(text, fifo.ReadLine());
+        Assert.Equal(0, fifo.Count);
     }
 }
