@@ -13,6 +13,7 @@ public class MainWindowTests
         {
             UpdateControlPanel panel = Assert.Single(main.Controls.OfType<UpdateControlPanel>());
             Assert.True(panel.Top > ((TextBox)Get(main, "textBoxFilePath")).Bottom);
+            Assert.Contains((Button)Get(panel, "buttonStop"), panel.Controls.OfType<Button>());
             Assert.Equal("AGN900 FW download utility V1.0", main.Text);
         }
     }

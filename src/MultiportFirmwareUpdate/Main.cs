@@ -1480,9 +1480,10 @@ namespace MultiportFirmwareUpdate
             if (refDevData != null && refDevData.ReadThread != null)
             {
                 // The reader thread is aborted instead of signalled through Proceed, then joined
-                // so the form finishes closing only after it has ended.
+                // so the form finishes closing only after it has ended, and its port is closed.
                 refDevData.ReadThread.Abort();
                 refDevData.ReadThread.Join();
+                refDevData.Port.Close();
             }
         }
 

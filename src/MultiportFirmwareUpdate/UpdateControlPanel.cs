@@ -57,7 +57,7 @@ namespace MultiportFirmwareUpdate
             set
             {
                 this.PanelID = value;
-                this.labelPort.Text = "Port " ;
+                this.labelPort.Text = "Port " + value;
             }
         }
 
@@ -201,7 +201,7 @@ namespace MultiportFirmwareUpdate
                 ptr += Port.Read(Buffer, ptr, Buffer.Length - ptr);
                 if (ptr > 5)
                 {
-                    for (i = 0; i < ptr; i++)
+                    for (i = 0; i + 2 < ptr; i++)
                     {
                         // Any occurrence of this three-byte prefix in the buffered data counts as
                         // a match. The method returns at once, leaving the port open for the
