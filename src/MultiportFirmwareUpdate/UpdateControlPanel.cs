@@ -196,6 +196,13 @@ namespace MultiportFirmwareUpdate
                     }
                 }
 
+                // Read waits for bytes however long the port stays silent, so it is only called
+                // when some are there and the time limit above still ends the loop.
+                if (Port.BytesToRead == 0)
+                {
+                    continue;
+                }
+
                 // Bytes are appended at ptr, so a sentence split across reads stays contiguous.
                 // The scan below only runs once more than five bytes are held.
                 ptr += Port.Read(Buffer, ptr, Buffer.Length - ptr);
