@@ -48,12 +48,11 @@ namespace MPClassNameSpace
         }
 
         /// <summary>
-        /// The satellites collected from the last GSV group; the accessor reads the GSV count at
-        /// byte 2748 of the block.
+        /// The satellites collected from the last GSV group.
         /// </summary>
         public int SatelliteCount
         {
-            get { return Module1.GetVtgSpeedKmh(nmea); }
+            get { return Module1.GetGsvSatelliteCount(nmea); }
         }
 
         public int GetSatelliteId(int Index)

@@ -1427,13 +1427,13 @@ internal static partial class Module1
 		return result;
 	}
 
-	internal static unsafe int GetVtgCourseTrue(NMEA* nmea)
+	internal static unsafe int GetGsvMessageNumber(NMEA* nmea)
 	{
 		int result = *(int*)((byte*)nmea + 2740);
 		return result;
 	}
 
-	internal static unsafe int GetVtgCourseMagnetic(NMEA* nmea)
+	internal static unsafe int GetGsvSatelliteTotal(NMEA* nmea)
 	{
 		int result = *(int*)((byte*)nmea + 2744);
 		return result;
@@ -1465,7 +1465,7 @@ internal static partial class Module1
 		return result;
 	}
 
-	internal static unsafe int GetVtgSpeedKmh(NMEA* nmea)
+	internal static unsafe int GetGsvSatelliteCount(NMEA* nmea)
 	{
 		int result = *(int*)((byte*)nmea + 2748);
 		return result;
