@@ -373,7 +373,7 @@ internal static partial class Module1
 
 	internal static unsafe int KeepAliveCookie(void* cookie)
 	{
-		global::System.GC.KeepAlive(int.MaxValue);
+		GC.KeepAlive(int.MaxValue);
 		return 0;
 	}
 
@@ -432,14 +432,14 @@ internal static partial class Module1
 
 	internal static unsafe void ReportInitializeFailure(LanguageSupport* support)
 	{
-		SetErrorMessage((NativeHandle*)(void*)support, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+		SetErrorMessage((NativeHandle*)support, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
 		InitializeDefaultDomain();
 	}
 
 	[DebuggerStepThrough]
 	internal static unsafe void ReportUnloadRegistrationFailure(LanguageSupport* support)
 	{
-		SetErrorMessage((NativeHandle*)(void*)support, "The C++ module failed to load during registration for the unload events.\n");
+		SetErrorMessage((NativeHandle*)support, "The C++ module failed to load during registration for the unload events.\n");
 		RegisterModuleUninitializer(OnAppDomainUnload);
 	}
 
@@ -476,9 +476,9 @@ internal static partial class Module1
 		{
 			// The domain count is decremented before the callback runs, but the default domain is
 			// torn down only after it, and only by the last domain to leave.
-			bool num = Interlocked.Decrement(ref domainCount) == 0;
+			bool lastDomain = Interlocked.Decrement(ref domainCount) == 0;
 			_app_exit_callback();
-			if (num)
+			if (lastDomain)
 			{
 				UninitializeDefaultDomain();
 			}
@@ -491,9 +491,9 @@ internal static partial class Module1
 	{
 		try
 		{
-			int num = Interlocked.Decrement(ref domainCount);
+			int remaining = Interlocked.Decrement(ref domainCount);
 			RunAppExitCallback();
-			if (num == 0)
+			if (remaining == 0)
 			{
 				UninitializeDefaultDomain();
 			}
@@ -518,7 +518,7 @@ internal static partial class Module1
 		RuntimeHelpers.PrepareConstrainedRegions();
 		try
 		{
-			SetErrorMessage((NativeHandle*)(void*)support, "The C++ module failed to load.\n");
+			SetErrorMessage((NativeHandle*)support, "The C++ module failed to load.\n");
 			RuntimeHelpers.PrepareConstrainedRegions();
 			try
 			{
@@ -541,7 +541,7 @@ internal static partial class Module1
 			{
 				ReleaseLoadLockOnError(support, innerException);
 			}
-			ThrowModuleLoadException(GetErrorMessage((NativeHandle*)(void*)support), innerException);
+			ThrowModuleLoadException(GetErrorMessage((NativeHandle*)support), innerException);
 		}
 		catch
 		{
@@ -549,19 +549,19 @@ internal static partial class Module1
 			{
 				ReleaseLoadLockOnError(support, null);
 			}
-			ThrowModuleLoadException(GetErrorMessage((NativeHandle*)(void*)support), null);
+			ThrowModuleLoadException(GetErrorMessage((NativeHandle*)support), null);
 		}
 	}
 
 	internal static unsafe LanguageSupport* AllocateLanguageSupport(LanguageSupport* support)
 	{
-		AllocateErrorHandle((NativeHandle*)(void*)support);
+		AllocateErrorHandle((NativeHandle*)support);
 		return support;
 	}
 
 	internal static unsafe void FreeLanguageSupport(LanguageSupport* support)
 	{
-		FreeErrorHandle((NativeHandle*)(void*)support);
+		FreeErrorHandle((NativeHandle*)support);
 	}
 
 	[DebuggerStepThrough]
@@ -636,7 +636,7 @@ internal static partial class Module1
 	internal static unsafe void _Fac_tidy_m()
 	{
 		std._Fac_node* ptr = null;
-		int num = 0;
+		int lockKind = 0;
 		bool flag = false;
 		RuntimeHelpers.PrepareConstrainedRegions();
 		try
@@ -649,7 +649,7 @@ internal static partial class Module1
 			{
 				// The lock is taken inside a finally block so the flag is set only when the lock
 				// is truly held, and the outer finally releases it only in that case.
-				EnterNativeLock(num);
+				EnterNativeLock(lockKind);
 				flag = true;
 			}
 			// Each node is unlinked before it is destroyed so the list head never points at freed
@@ -665,7 +665,7 @@ internal static partial class Module1
 		{
 			if (flag)
 			{
-				LeaveNativeLock(num);
+				LeaveNativeLock(lockKind);
 			}
 		}
 	}
@@ -835,11 +835,10 @@ internal static partial class Module1
 	[DebuggerStepThrough]
 	internal static unsafe int _initatexit_m()
 	{
-		bool num = true;
 		int result = 0;
 		// The exit list is set up only if the shared lock object exists; otherwise this returns 0
 		// and the list stays unset.
-		if (InitAndCheckCache() == num)
+		if (InitAndCheckCache())
 		{
 			// 128 bytes holds 32 pointer-sized entries on a 32-bit process, which is why the size
 			// is set to 32.
@@ -856,8 +855,7 @@ internal static partial class Module1
 	[DebuggerStepThrough]
 	internal static unsafe int _initatexit_app_domain()
 	{
-		bool num = true;
-		if (InitAndCheckCache() == num)
+		if (InitAndCheckCache())
 		{
 			IntPtr source = Marshal.AllocHGlobal(128);
 			__onexitbegin_app_domain = (delegate*<void>*)_encode_pointer(source.ToPointer());
@@ -890,16 +888,12 @@ internal static partial class Module1
 	[STAThread]
 	internal static int Main(string[] args)
 	{
-		int result = 0;
-
 		// Visual styles and text rendering must be set before the first window is created, or they
 		// have no effect.
 		Application.EnableVisualStyles();
 		Application.SetCompatibleTextRenderingDefault(false);
 		Application.Run(new MultiportFirmwareUpdate.Main());
-
-		result = 0;
-		return result;
+		return 0;
 	}
 
 	internal static unsafe GLL* ResetGllData(GLL* gll)
@@ -971,7 +965,7 @@ internal static partial class Module1
 
 	internal static unsafe void ResetNmeaGga(NMEA* nmea)
 	{
-		ResetGgaData((GGA*)(void*)nmea);
+		ResetGgaData((GGA*)nmea);
 	}
 
 	[return: MarshalAs(UnmanagedType.U1)]
@@ -979,8 +973,7 @@ internal static partial class Module1
 	{
 		// Each message type owns one bit in the flag word, at the position given by its enum
 		// value.
-		bool result = (*(int*)((byte*)nmea + 2896) & (1 << (int)type)) != 0;
-		return result;
+		return (*(int*)((byte*)nmea + 2896) & (1 << (int)type)) != 0;
 	}
 
 	internal static unsafe void SetMsgFlag(NMEA* nmea, NMEA.MsgType type)
@@ -1000,8 +993,7 @@ internal static partial class Module1
 
 	internal static unsafe uint GetGsvSequenceId(NMEA* nmea)
 	{
-		uint result = (uint)(*(int*)((byte*)nmea + 2892));
-		return result;
+		return (uint)(*(int*)((byte*)nmea + 2892));
 	}
 
 	internal static unsafe void ClearGsvSequenceId(NMEA* nmea)
@@ -1013,8 +1005,7 @@ internal static partial class Module1
 	internal static unsafe bool IsGsvFieldSet(NMEA* nmea, NMEA.MsgType type)
 	{
 		// This reads a bit of the same word GetGsvSequenceId returns, not the message flags.
-		bool result = (*(int*)((byte*)nmea + 2892) >> (int)type & 1) != 0;
-		return result;
+		return (*(int*)((byte*)nmea + 2892) >> (int)type & 1) != 0;
 	}
 
 	/// <summary>
@@ -1025,27 +1016,26 @@ internal static partial class Module1
 	{
 		int i = 0;
 		GSV.Satellite* ptr = null;
-		int num = 0;
 		NMEA.MsgType result;
 		// Each parsed field takes 28 bytes, so field n is read at offset n times 28; fields 1, 2
 		// and 3 give the part total, this part's number and the satellite total.
 		int messageCount = atoi(GetNativeBlockText((NativeBlock*)((byte*)SeparatedFields + 28)));
-		num = atoi(GetNativeBlockText((NativeBlock*)((byte*)SeparatedFields + 56)));
-		int num2 = atoi(GetNativeBlockText((NativeBlock*)((byte*)SeparatedFields + 84)));
+		int messageNumber = atoi(GetNativeBlockText((NativeBlock*)((byte*)SeparatedFields + 56)));
+		int satelliteTotal = atoi(GetNativeBlockText((NativeBlock*)((byte*)SeparatedFields + 84)));
 		// The first part of a group resets the satellite count and records the part total and
 		// satellite total that later parts must match.
-		if (num == 1)
+		if (messageNumber == 1)
 		{
 			*(int*)((byte*)Obj + 1280) = messageCount;
-			*(int*)((byte*)Obj + 1288) = num2;
+			*(int*)((byte*)Obj + 1288) = satelliteTotal;
 			*(int*)((byte*)Obj + 1292) = 0;
 		}
-		else if (*(int*)((byte*)Obj + 1280) != messageCount || *(int*)((byte*)Obj + 1284) + 1 != num || *(int*)((byte*)Obj + 1288) != num2)
+		else if (*(int*)((byte*)Obj + 1280) != messageCount || *(int*)((byte*)Obj + 1284) + 1 != messageNumber || *(int*)((byte*)Obj + 1288) != satelliteTotal)
 		{
 			*(int*)((byte*)Obj + 1292) = 0;
 			return NMEA.MsgType.GSVERROR;
 		}
-		*(int*)((byte*)Obj + 1284) = num;
+		*(int*)((byte*)Obj + 1284) = messageNumber;
 		// The satellite write slot is the base of the GSV record plus the running satellite count
 		// times 16 bytes; for example a count of 5 puts the next satellite at byte 80.
 		ptr = (GSV.Satellite*)((byte*)Obj + (*(int*)((byte*)Obj + 1292) * 16));
@@ -1098,8 +1088,7 @@ internal static partial class Module1
 
 	internal static unsafe NMEA.MsgType ParseTxt(TXT* Obj, NativeBlock* SeparatedFields, int NumOfFields)
 	{
-		NMEA.MsgType result = NMEA.MsgType.TXT;
-		return result;
+		return NMEA.MsgType.TXT;
 	}
 
 	/// <summary>
@@ -1125,8 +1114,7 @@ internal static partial class Module1
 		*(int*)((byte*)Obj + 56) = atoi(GetNativeBlockText((NativeBlock*)((byte*)SeparatedFields + 364)));
 		ResetGgaData(Obj);
 		ConstructNativeBlock((NativeBlock*)((byte*)Obj + 60), GetNativeBlockText((NativeBlock*)((byte*)SeparatedFields + 392)));
-		NMEA.MsgType result = NMEA.MsgType.GGA;
-		return result;
+		return NMEA.MsgType.GGA;
 	}
 
 	/// <summary>
@@ -1134,9 +1122,9 @@ internal static partial class Module1
 	/// </summary>
 	internal static unsafe double ParseDegrees(NativeBlock* Value, NativeBlock* Hemisphere)
 	{
-		double num = atof(GetNativeBlockText(Value));
-		double degrees = Math.Floor(num / 100);
-		double result = degrees + (num - degrees * 100) / 60;
+		double degreesMinutes = atof(GetNativeBlockText(Value));
+		double degrees = Math.Floor(degreesMinutes / 100);
+		double result = degrees + (degreesMinutes - degrees * 100) / 60;
 		sbyte hemisphere = *GetNativeBlockText(Hemisphere);
 		if (hemisphere == 'S' || hemisphere == 'W')
 		{
@@ -1216,51 +1204,44 @@ internal static partial class Module1
 	internal static unsafe GGA* AsGga(NMEA* nmea)
 	{
 		// The GGA record begins at offset 0 of the NMEA block, so the pointer is reused as is.
-		GGA* result = (GGA*)(void*)nmea;
-		return result;
+		return (GGA*)nmea;
 	}
 
 	internal static unsafe GLL* GetGll(NMEA* nmea)
 	{
 		// Each sentence record sits at a fixed offset inside the NMEA block; these offsets must
 		// match the native layout exactly.
-		GLL* result = (GLL*)((byte*)nmea + 88);
-		return result;
+		return (GLL*)((byte*)nmea + 88);
 	}
 
 	internal static unsafe GSA* GetGsa(NMEA* nmea)
 	{
-		GSA* result = (GSA*)((byte*)nmea + 776);
-		return result;
+		return (GSA*)((byte*)nmea + 776);
 	}
 
 	internal static unsafe GSV* GetGsv(NMEA* nmea)
 	{
-		GSV* result = (GSV*)((byte*)nmea + 1456);
-		return result;
+		return (GSV*)((byte*)nmea + 1456);
 	}
 
 	internal static unsafe RMC* GetRmc(NMEA* nmea)
 	{
-		RMC* result = (RMC*)((byte*)nmea + 2752);
-		return result;
+		return (RMC*)((byte*)nmea + 2752);
 	}
 
 	internal static unsafe VTG* GetVtg(NMEA* nmea)
 	{
-		VTG* result = (VTG*)((byte*)nmea + 2832);
-		return result;
+		return (VTG*)((byte*)nmea + 2832);
 	}
 
 	internal static unsafe ZDA* GetZda(NMEA* nmea)
 	{
-		ZDA* result = (ZDA*)((byte*)nmea + 2864);
-		return result;
+		return (ZDA*)((byte*)nmea + 2864);
 	}
 
 	internal static unsafe string FormatUtcTime(NMEA* nmea)
 	{
-		NMEATime* value = (NMEATime*)(void*)nmea;
+		NMEATime* value = (NMEATime*)nmea;
 		// The sub-second value is divided by 100 and shown as one digit, so 450 shows as ".4";
 		// values of 1000 or more would print two digits.
 		int tenths = *(short*)((byte*)value + 4) / 100;
@@ -1269,74 +1250,62 @@ internal static partial class Module1
 		sbyte hour = *(sbyte*)value;
 		// Hours, minutes and seconds are padded to two digits, so 9:5:3 with 120 shows as
 		// "09:05:03.1".
-		string result = hour.ToString("D2") + ":" + minute.ToString("D2") + ":" + second.ToString("D2") + "." + tenths.ToString("D1");
-		return result;
+		return hour.ToString("D2") + ":" + minute.ToString("D2") + ":" + second.ToString("D2") + "." + tenths.ToString("D1");
 	}
 
 	internal static unsafe double GetLatitude(NMEA* nmea)
 	{
-		double result = *(double*)((byte*)nmea + 8);
-		return result;
+		return *(double*)((byte*)nmea + 8);
 	}
 
 	internal static unsafe double GetLongitude(NMEA* nmea)
 	{
-		double result = *(double*)((byte*)nmea + 16);
-		return result;
+		return *(double*)((byte*)nmea + 16);
 	}
 
 	internal static unsafe GGA.GGAQuality GetGgaQuality(NMEA* nmea)
 	{
-		GGA.GGAQuality result = (GGA.GGAQuality)(*(int*)((byte*)nmea + 24));
-		return result;
+		return (GGA.GGAQuality)(*(int*)((byte*)nmea + 24));
 	}
 
 	internal static unsafe int GetSatelliteCount(NMEA* nmea)
 	{
-		int result = *(int*)((byte*)nmea + 28);
-		return result;
+		return *(int*)((byte*)nmea + 28);
 	}
 
 	internal static unsafe double GetHdop(NMEA* nmea)
 	{
-		double result = *(double*)((byte*)nmea + 32);
-		return result;
+		return *(double*)((byte*)nmea + 32);
 	}
 
 	internal static unsafe double GetAltitude(NMEA* nmea)
 	{
-		double result = *(double*)((byte*)nmea + 40);
-		return result;
+		return *(double*)((byte*)nmea + 40);
 	}
 
 	internal static unsafe double GetGeoidSeparation(NMEA* nmea)
 	{
-		double result = *(double*)((byte*)nmea + 48);
-		return result;
+		return *(double*)((byte*)nmea + 48);
 	}
 
 	internal static unsafe int GetDgpsAge(NMEA* nmea)
 	{
-		int result = *(int*)((byte*)nmea + 56);
-		return result;
+		return *(int*)((byte*)nmea + 56);
 	}
 
 	internal static unsafe string GetGgaStationIdText(NMEA* nmea)
 	{
-		string result = new string(GetNativeBlockText((NativeBlock*)((byte*)nmea + 60)));
-		return result;
+		return new string(GetNativeBlockText((NativeBlock*)((byte*)nmea + 60)));
 	}
 
 	internal static unsafe double GetGllLatitude(NMEA* nmea)
 	{
-		double result = *(double*)((byte*)nmea + 88);
-		return result;
+		return *(double*)((byte*)nmea + 88);
 	}
 
 	internal static unsafe double GetGllLongitude(NMEA* nmea)
 	{
-		double result = *(double*)((byte*)nmea + 96);
-		return result;
+		return *(double*)((byte*)nmea + 96);
 	}
 
 	internal static unsafe string FormatGllUtcText(NMEA* nmea)
@@ -1346,20 +1315,17 @@ internal static partial class Module1
 		sbyte second = *(sbyte*)((byte*)value + 2);
 		sbyte minute = *(sbyte*)((byte*)value + 1);
 		sbyte hour = *(sbyte*)value;
-		string result = hour.ToString("D2") + ":" + minute.ToString("D2") + ":" + second.ToString("D2") + "." + tenths.ToString("D1");
-		return result;
+		return hour.ToString("D2") + ":" + minute.ToString("D2") + ":" + second.ToString("D2") + "." + tenths.ToString("D1");
 	}
 
 	internal static unsafe GLL.GLLQuality GetGllQuality(NMEA* nmea)
 	{
-		GLL.GLLQuality result = (GLL.GLLQuality)(*(int*)((byte*)nmea + 112));
-		return result;
+		return (GLL.GLLQuality)(*(int*)((byte*)nmea + 112));
 	}
 
 	internal static unsafe sbyte GetGllStatus(NMEA* nmea)
 	{
-		sbyte result = *(sbyte*)((byte*)nmea + 116);
-		return result;
+		return *(sbyte*)((byte*)nmea + 116);
 	}
 
 	internal static unsafe string FormatGllFixTimeText(NMEA* nmea)
@@ -1369,106 +1335,87 @@ internal static partial class Module1
 		sbyte second = *(sbyte*)((byte*)value + 2);
 		sbyte minute = *(sbyte*)((byte*)value + 1);
 		sbyte hour = *(sbyte*)value;
-		string result = hour.ToString("D2") + ":" + minute.ToString("D2") + ":" + second.ToString("D2") + "." + tenths.ToString("D1");
-		return result;
+		return hour.ToString("D2") + ":" + minute.ToString("D2") + ":" + second.ToString("D2") + "." + tenths.ToString("D1");
 	}
 
 	internal static unsafe GSA.GSAMode GetGsaMode(NMEA* nmea)
 	{
-		GSA.GSAMode result = (GSA.GSAMode)(*(int*)((byte*)nmea + 780));
-		return result;
+		return (GSA.GSAMode)(*(int*)((byte*)nmea + 780));
 	}
 
 	internal static unsafe GSA.GSAFix GetGsaFix(NMEA* nmea)
 	{
-		GSA.GSAFix result = (GSA.GSAFix)(*(int*)((byte*)nmea + 784));
-		return result;
+		return (GSA.GSAFix)(*(int*)((byte*)nmea + 784));
 	}
 
 	internal static unsafe int GetGsaSatelliteCount(NMEA* nmea)
 	{
-		int result = *(int*)((byte*)nmea + 1428);
-		return result;
+		return *(int*)((byte*)nmea + 1428);
 	}
 
 	internal static unsafe int[] GetGsaSatelliteIds(NMEA* nmea)
 	{
-		int num = 0;
-		int[] array = null;
 		// The array length comes from the stored satellite count, so a count of zero gives an
 		// empty array and a negative count throws.
-		array = new int[*(int*)((byte*)nmea + 1428)];
-		num = 0;
-		for (; num < array.Length; num++)
+		int[] array = new int[*(int*)((byte*)nmea + 1428)];
+		for (int i = 0; i < array.Length; i++)
 		{
 			// Satellite ids are stored as consecutive 4-byte integers starting at byte 788.
-			array[num] = *(int*)((byte*)nmea + 788 + num * 4);
+			array[i] = *(int*)((byte*)nmea + 788 + i * 4);
 		}
-
-		var result = array;
-		return result;
+		return array;
 	}
 
 	internal static unsafe double GetGsaPdop(NMEA* nmea)
 	{
-		double result = *(double*)((byte*)nmea + 1432);
-		return result;
+		return *(double*)((byte*)nmea + 1432);
 	}
 
 	internal static unsafe double GetGsaHdop(NMEA* nmea)
 	{
-		double result = *(double*)((byte*)nmea + 1440);
-		return result;
+		return *(double*)((byte*)nmea + 1440);
 	}
 
 	internal static unsafe double GetGsaVdop(NMEA* nmea)
 	{
-		double result = *(double*)((byte*)nmea + 1448);
-		return result;
+		return *(double*)((byte*)nmea + 1448);
 	}
 
 	internal static unsafe int GetGsvMessageNumber(NMEA* nmea)
 	{
-		int result = *(int*)((byte*)nmea + 2740);
-		return result;
+		return *(int*)((byte*)nmea + 2740);
 	}
 
 	internal static unsafe int GetGsvSatelliteTotal(NMEA* nmea)
 	{
-		int result = *(int*)((byte*)nmea + 2744);
-		return result;
+		return *(int*)((byte*)nmea + 2744);
 	}
 
 	internal static unsafe int GetSatelliteId(NMEA* nmea, int Index)
 	{
 		// Each satellite takes 16 bytes from byte 1456: id, elevation, azimuth and signal to noise
 		// at offsets 0, 4, 8 and 12; Index is not range-checked.
-		int result = *(int*)((byte*)nmea + 1456 + Index * 16);
-		return result;
+		return *(int*)((byte*)nmea + 1456 + Index * 16);
 	}
 
 	internal static unsafe int GetSatelliteElevation(NMEA* nmea, int Index)
 	{
-		int result = *(int*)((byte*)nmea + 1456 + Index * 16 + 4);
-		return result;
+		return *(int*)((byte*)nmea + 1456 + Index * 16 + 4);
 	}
 
 	internal static unsafe int GetSatelliteAzimuth(NMEA* nmea, int Index)
 	{
-		int result = *(int*)((byte*)nmea + 1456 + Index * 16 + 8);
-		return result;
+		return *(int*)((byte*)nmea + 1456 + Index * 16 + 8);
 	}
 
 	internal static unsafe int GetSatelliteSnr(NMEA* nmea, int Index)
 	{
-		int result = *(int*)((byte*)nmea + 1456 + Index * 16 + 12);
-		return result;
+		return *(int*)((byte*)nmea + 1456 + Index * 16 + 12);
 	}
 
 	internal static unsafe int GetGsvSatelliteCount(NMEA* nmea)
 	{
-		int result = *(int*)((byte*)nmea + 2748);
-		return result;
+		return *(int*)((byte*)nmea + 2748);
 	}
 
 	internal static unsafe string FormatRmcDateTime(NMEA* nmea)
@@ -1481,62 +1428,52 @@ internal static partial class Module1
 		sbyte hour = *(sbyte*)ptr2;
 		// The date prints as the third date field, the second, then the first padded to four
 		// digits, with the first two unpadded; for example 2 and 7 with 2014 give "7/2/2014".
-		string result = (*(int*)((byte*)ptr + 8)).ToString() + "/" + (*(int*)((byte*)ptr + 4)) + "/" + (*(int*)ptr).ToString("D4") + " " + hour.ToString("D2") + ":" + minute.ToString("D2") + ":" + second.ToString("D2") + "." + tenths.ToString("D1");
-		return result;
+		return (*(int*)((byte*)ptr + 8)).ToString() + "/" + (*(int*)((byte*)ptr + 4)) + "/" + (*(int*)ptr).ToString("D4") + " " + hour.ToString("D2") + ":" + minute.ToString("D2") + ":" + second.ToString("D2") + "." + tenths.ToString("D1");
 	}
 
 	internal static unsafe double GetRmcLatitude(NMEA* nmea)
 	{
-		double result = *(double*)((byte*)nmea + 2768);
-		return result;
+		return *(double*)((byte*)nmea + 2768);
 	}
 
 	internal static unsafe double GetRmcLongitude(NMEA* nmea)
 	{
-		double result = *(double*)((byte*)nmea + 2776);
-		return result;
+		return *(double*)((byte*)nmea + 2776);
 	}
 
 	internal static unsafe RMC.RMCQuality GetRmcQuality(NMEA* nmea)
 	{
-		RMC.RMCQuality result = (RMC.RMCQuality)(*(int*)((byte*)nmea + 2760));
-		return result;
+		return (RMC.RMCQuality)(*(int*)((byte*)nmea + 2760));
 	}
 
 	internal static unsafe double GetRmcSpeed(NMEA* nmea)
 	{
-		double result = *(double*)((byte*)nmea + 2784);
-		return result;
+		return *(double*)((byte*)nmea + 2784);
 	}
 
 	internal static unsafe double GetRmcCourse(NMEA* nmea)
 	{
-		double result = *(double*)((byte*)nmea + 2792);
-		return result;
+		return *(double*)((byte*)nmea + 2792);
 	}
 
 	internal static unsafe double GetRmcMagneticVariation(NMEA* nmea)
 	{
-		double result = *(double*)((byte*)nmea + 2816);
-		return result;
+		return *(double*)((byte*)nmea + 2816);
 	}
 
 	internal static unsafe double GetVtgTrueCourse(NMEA* nmea)
 	{
-		double result = *(double*)((byte*)nmea + 2832);
-		return result;
+		return *(double*)((byte*)nmea + 2832);
 	}
 
 	internal static unsafe double GetVtgMagneticCourse(NMEA* nmea)
 	{
-		double result = *(double*)((byte*)nmea + 2840);
-		return result;
+		return *(double*)((byte*)nmea + 2840);
 	}
 
 	internal static unsafe double GetVtgSpeedKnots(NMEA* nmea)
 	{
-		double result = *(double*)((byte*)nmea + 2848);
-		return result;
+		return *(double*)((byte*)nmea + 2848);
 	}
 
 	internal static unsafe string FormatZdaDateTime(NMEA* nmea)
@@ -1547,7 +1484,6 @@ internal static partial class Module1
 		sbyte second = *(sbyte*)((byte*)ptr2 + 2);
 		sbyte minute = *(sbyte*)((byte*)ptr2 + 1);
 		sbyte hour = *(sbyte*)ptr2;
-		string result = (*(int*)((byte*)ptr + 8)).ToString() + "/" + (*(int*)((byte*)ptr + 4)) + "/" + (*(int*)ptr).ToString("D4") + " " + hour.ToString("D2") + ":" + minute.ToString("D2") + ":" + second.ToString("D2") + "." + tenths.ToString("D1");
-		return result;
+		return (*(int*)((byte*)ptr + 8)).ToString() + "/" + (*(int*)((byte*)ptr + 4)) + "/" + (*(int*)ptr).ToString("D4") + " " + hour.ToString("D2") + ":" + minute.ToString("D2") + ":" + second.ToString("D2") + "." + tenths.ToString("D1");
 	}
 }
