@@ -28,50 +28,38 @@ public class FIFOStream : IDisposable
 
         ReadWriteMut = new Mutex();
 
-        byte[] bprefix = null,
-            bprefix0 = null,
-            lb2 = null,
-            lb3 = null,
-             lb4 = null;
-
-
         switch (Brand)
         {
             case DevConfigs.ReceiverBrand.FENRIMEX_FENRIMEX:
-                bprefix = new byte[2] { 0xF1, 0xD9 };
-                BinaryDataPrefix = bprefix;
-                // PlayloadLenOffset is where the 2-byte payload length starts, counted from the
+                BinaryDataPrefix = new byte[2] { 0xF1, 0xD9 };
+                // PayloadLenOffset is where the 2-byte payload length starts, counted from the
                 // first prefix byte. AfterPLLength is the number of bytes that follow the payload,
                 // such as a checksum.
-                PlayloadLenOffset = 4;
+                PayloadLenOffset = 4;
                 AfterPLLength = 2;
                 BigEndian = false;
                 break;
             case DevConfigs.ReceiverBrand.FENRIMEX_DIRECT:
-                lb3 = new byte[2] { 0xB5, 0x62 };   // u-blox message prefix
-                BinaryDataPrefix = lb3;
-            PlayloadLenOffset = 4;
-            AfterPLLength = 2;
-            BigEndian = false;
-            break;
+                BinaryDataPrefix = new byte[2] { 0xB5, 0x62 };   // u-blox message prefix
+                PayloadLenOffset = 4;
+                AfterPLLength = 2;
+                BigEndian = false;
+                break;
             case DevConfigs.ReceiverBrand.AGN900:
-                lb2 = new byte[2] { 0xA0, 0xA2 };           // SirF message prefix
-                BinaryDataPrefix = lb2;
-                PlayloadLenOffset = 2;
+                BinaryDataPrefix = new byte[2] { 0xA0, 0xA2 };   // SirF message prefix
+                PayloadLenOffset = 2;
                 AfterPLLength = 4;
                 BigEndian = true;
                 break;
             case DevConfigs.ReceiverBrand.AGN900_BETA:
-                bprefix0 = new byte[2] { 0x81, 0xFF };
-                BinaryDataPrefix = bprefix0;
-                PlayloadLenOffset = 4;
+                BinaryDataPrefix = new byte[2] { 0x81, 0xFF };
+                PayloadLenOffset = 4;
                 AfterPLLength = 2;
                 BigEndian = false;
                 break;
             default:
-                lb4 = new byte[2] { 0xB5, 0x62 };   // u-blox message prefix
-                BinaryDataPrefix = lb4;
-                PlayloadLenOffset = 4;
+                BinaryDataPrefix = new byte[2] { 0xB5, 0x62 };   // u-blox message prefix
+                PayloadLenOffset = 4;
                 AfterPLLength = 2;
                 BigEndian = false;
                 break;
@@ -250,7 +238,7 @@ public class FIFOStream : IDisposable
                         gotBinaryPrefix = 1;
                         // Wait until the two length bytes after the header are buffered before
                         // decoding the length.
-                        lengthToRead = PlayloadLenOffset + 2;
+                        lengthToRead = PayloadLenOffset + 2;
                     }
                     else {
                         gotBinaryPrefix = -1;
@@ -259,21 +247,21 @@ public class FIFOStream : IDisposable
 
                 if (gotBinaryPrefix > 0) //is a Binary message
                 {
-                    if (m_Count >= (PlayloadLenOffset + 2)) {
+                    if (m_Count >= (PayloadLenOffset + 2)) {
                         //read Payload Length
                         if (BigEndian) {
                             // Example: bytes 0x01 0x2C give 300 in big-endian order. In
                             // little-endian order the same bytes give 0x2C01.
-                            payloadLength = InternalBuf[(ReadPos + PlayloadLenOffset) % InternalBuf.Length] * 256 + InternalBuf[(ReadPos + PlayloadLenOffset + 1) % InternalBuf.Length];
+                            payloadLength = InternalBuf[(ReadPos + PayloadLenOffset) % InternalBuf.Length] * 256 + InternalBuf[(ReadPos + PayloadLenOffset + 1) % InternalBuf.Length];
                         }
                         else {
-                            payloadLength = InternalBuf[(ReadPos + PlayloadLenOffset) % InternalBuf.Length] + InternalBuf[(ReadPos + PlayloadLenOffset + 1) % InternalBuf.Length] * 256;
+                            payloadLength = InternalBuf[(ReadPos + PayloadLenOffset) % InternalBuf.Length] + InternalBuf[(ReadPos + PayloadLenOffset + 1) % InternalBuf.Length] * 256;
                             
                         }
                         // Whole frame = prefix and header up to the length field, 2 length bytes,
                         // payload, trailer. Example with offset 4 and trailer 2: a payload of 100
                         // gives 4 + 2 + 100 + 2 = 108 bytes.
-                        numRead = PlayloadLenOffset + 2 + payloadLength + AfterPLLength;
+                        numRead = PayloadLenOffset + 2 + payloadLength + AfterPLLength;
 
                         // A frame larger than the whole buffer can never be complete, so waiting
                         // for it would block forever. Returning one byte drops the first prefix
@@ -510,7 +498,7 @@ public class FIFOStream : IDisposable
     private double m_LowBufThreshold;
 
     private byte[] BinaryDataPrefix;
-    private int PlayloadLenOffset, AfterPLLength;
+    private int PayloadLenOffset, AfterPLLength;
     private Boolean BigEndian;
 
     private Mutex ReadWriteMut;
