@@ -542,7 +542,6 @@ namespace MultiportFirmwareUpdate
         {
             int Len;
             int Offset = 0;
-            int TotalLen = 0;
 
             do
             {
@@ -552,10 +551,9 @@ namespace MultiportFirmwareUpdate
                 if (Len == 0)
                     break;
                 Offset += Len;
-                TotalLen += Len;
             } while (true);
 
-            return TotalLen;
+            return Offset;
         }
 
         /// <summary>
@@ -573,12 +571,12 @@ namespace MultiportFirmwareUpdate
             {
                 // Shift binds tighter than XOR, so the byte is placed in the high half before it
                 // is mixed in.
-                crc = crc ^ (int)ptr[offset + indx] << 8;
+                crc = crc ^ ptr[offset + indx] << 8;
 
                 for (i = 0; i < 8; i++)
                 {
                     if ((crc & 0x8000) != 0)
-                        crc = (int)(crc << 1 ^ 0x1021);
+                        crc = crc << 1 ^ 0x1021;
                     else
                         crc = crc << 1;
                 }
@@ -782,7 +780,7 @@ namespace MultiportFirmwareUpdate
             // Proceed is set before the thread starts, so the reader sees true on its first check.
             para.Proceed = true;
             para.ReadThread = new Thread(new ParameterizedThreadStart(ReadReferenceDevice));
-            para.ReadThread.Start((object)para);
+            para.ReadThread.Start(para);
 
             return true;
 
@@ -791,7 +789,7 @@ namespace MultiportFirmwareUpdate
         /*========================================================================*/
         /*= DisconnectFromReferenceDevice													=*/
         /*========================================================================*/
-        bool DisconnectRevDev(RefDevRunTimePara para)
+        bool DisconnectRefDev(RefDevRunTimePara para)
         {
 
             if (para == null)
@@ -848,7 +846,7 @@ namespace MultiportFirmwareUpdate
                         list.Add(sv);
                     }
                     waitSetting.CompareCNR_RefDevSVList = list;
-                    // BeginInvoke, because DisconnectRevDev waits for this thread on the UI thread.
+                    // BeginInvoke, because DisconnectRefDev waits for this thread on the UI thread.
                     this.BeginInvoke(SetRefDevStatusDelegate, list.Count == 0 ? Color.Red : Color.Green, list.Count + " SV");
                 }
             }
@@ -859,7 +857,7 @@ namespace MultiportFirmwareUpdate
             RunFlashTrd((TrdPara)obj, SendMasterFirmware);
         }
 
-        void FlashPatchsFirmwareTrd(object obj)
+        void FlashPatchFirmwareTrd(object obj)
         {
             RunFlashTrd((TrdPara)obj, SendPatchFirmware);
         }
@@ -1157,7 +1155,7 @@ namespace MultiportFirmwareUpdate
                 }
                 else if (SourceFirmwareType == FirmwareType.PATCH)
                 {
-                    t.curThread = new System.Threading.Thread(new ParameterizedThreadStart(FlashPatchsFirmwareTrd));
+                    t.curThread = new System.Threading.Thread(new ParameterizedThreadStart(FlashPatchFirmwareTrd));
                 }
                 // The thread name holds the panel ID and port, so each worker can be told apart in
                 // a debugger.
@@ -1246,9 +1244,7 @@ namespace MultiportFirmwareUpdate
             t.ID = ControlPanelCnt;
 
             // Offsets are added to DisplayRectangle so panels follow the form's scroll position.
-            System.Drawing.Point point = new System.Drawing.Point(ControlPanelxOffset + DisplayRectangle.X, ControlPanelyOffset + DisplayRectangle.Y);
-
-            t.Location = point;
+            t.Location = new System.Drawing.Point(ControlPanelxOffset + DisplayRectangle.X, ControlPanelyOffset + DisplayRectangle.Y);
             
             t.ButtonClickedDelegate = new UpdateControlPanel.ButtonClicked(PanelButtonHandler);
 
@@ -1319,7 +1315,7 @@ namespace MultiportFirmwareUpdate
             OpenFileDialog FileDlg = new OpenFileDialog();
 
             FileDlg.DefaultExt = "gz";
-            FileDlg.Filter = "Packed Firmware Files" + '|' + "*.cyfp";
+            FileDlg.Filter = "Packed Firmware Files|*.cyfp";
             FileDlg.Multiselect = false;
             String message = null;
 
@@ -1462,7 +1458,7 @@ namespace MultiportFirmwareUpdate
                     comboBoxRefDeviceBaud.Enabled = true;
                 }
 
-                DisconnectRevDev(refDevData);
+                DisconnectRefDev(refDevData);
                 buttonConnectRefDev.Text = "Connect";
             }
         }
