@@ -1139,7 +1139,7 @@ namespace MultiportFirmwareUpdate
                 t = new TrdPara();
                 t.PanelID = PanelID;
                 t.PortName = para.Port;
-                t.Baudrate = para.Baudrates;
+                t.Baudrate = para.Baudrate;
                 t.Pause = false;
                 t.Stop = false;
 

@@ -74,7 +74,7 @@ namespace MultiportFirmwareUpdate
             }
         }
 
-        public int Baudrates
+        public int Baudrate
         {
             get
             {
@@ -124,13 +124,11 @@ namespace MultiportFirmwareUpdate
                 // value would throw here.
                 if (value.StartsWith("Error"))
                 {
-                    System.Drawing.Color color = System.Drawing.Color.Red;
-                    this.labelStatus.ForeColor = color;
+                    this.labelStatus.ForeColor = System.Drawing.Color.Red;
                 }
                 else
                 {
-                    System.Drawing.Color color = System.Drawing.Color.Black;
-                    this.labelStatus.ForeColor = color;
+                    this.labelStatus.ForeColor = System.Drawing.Color.Black;
                 }
             }
         }
@@ -156,21 +154,11 @@ namespace MultiportFirmwareUpdate
         public bool GetNmeaString(SerialPort Port, long Timeout)
         {
             byte[] Buffer = new byte[8192];
-            bool ret = false;
             bool receiving = false;
-
-            string str = null;
-            Stopwatch t = null;
-            str = null;
             int ptr = 0;
-            long cnt = 0;
             int i;
 
-            Buffer = new byte[8192];
-
-            receiving = false;
-            t = new Stopwatch();
-            t.Start();
+            Stopwatch t = Stopwatch.StartNew();
             // A Timeout of 0 means no overall limit. Only the one-second silence check or a match
             // ends the loop then.
             while (Timeout == 0 || t.ElapsedMilliseconds < Timeout)
@@ -184,8 +172,6 @@ namespace MultiportFirmwareUpdate
                     {
                         if (t.ElapsedMilliseconds > 1000)
                         {
-                            t.Stop();
-                            ret = false;
                             break;
                         }
                         continue;
@@ -226,10 +212,7 @@ namespace MultiportFirmwareUpdate
                     continue;
                 }
             }
-            t.Stop();
-            ret = false;
-
-            return ret;
+            return false;
         }
 
         public void TriggerStart()
@@ -276,9 +259,7 @@ namespace MultiportFirmwareUpdate
 
         private void buttonStart_Click(object sender, EventArgs e)
         {
-            Button button = null;
-            button = (Button)sender;
-
+            Button button = (Button)sender;
 
             // The action is chosen by comparing the button caption with the stored strings.
             // Changing a caption in one place without the other breaks the dispatch.
@@ -334,11 +315,7 @@ namespace MultiportFirmwareUpdate
         {
             if (components != null)
             {
-                IDisposable disposable = components;
-                if (disposable != null)
-                {
-                    disposable.Dispose();
-                }
+                components.Dispose();
             }
         }
 
