@@ -12,7 +12,7 @@ namespace MultiportFirmwareUpdate
         private NumericUpDown numericUpDownCompareSVCnt;
         private NumericUpDown numericUpDownCompareSVCNRRange;
         private Label labelCompareSVCnt;
-        private Label label1;
+        private Label labelCompareSVCNRRange;
         private Button buttonOK;
         private Button buttonCancel;
         private NumericUpDown numericUpDownWaitTimeout;
@@ -65,7 +65,7 @@ namespace MultiportFirmwareUpdate
             this.numericUpDownCompareSVCnt = new System.Windows.Forms.NumericUpDown();
             this.numericUpDownCompareSVCNRRange = new System.Windows.Forms.NumericUpDown();
             this.labelCompareSVCnt = new System.Windows.Forms.Label();
-            this.label1 = new System.Windows.Forms.Label();
+            this.labelCompareSVCNRRange = new System.Windows.Forms.Label();
             this.buttonOK = new System.Windows.Forms.Button();
             this.buttonCancel = new System.Windows.Forms.Button();
             this.numericUpDownWaitTimeout = new System.Windows.Forms.NumericUpDown();
@@ -143,14 +143,14 @@ namespace MultiportFirmwareUpdate
             this.labelCompareSVCnt.TabIndex = 4;
             this.labelCompareSVCnt.Text = "Compare SV Cnt:";
             // 
-            // label1
+            // labelCompareSVCNRRange
             // 
-            this.label1.AutoSize = true;
-            this.label1.Location = new System.Drawing.Point(26, 128);
-            this.label1.Name = "label1";
-            this.label1.Size = new System.Drawing.Size(114, 13);
-            this.label1.TabIndex = 5;
-            this.label1.Text = "Acceptable CNR error:";
+            this.labelCompareSVCNRRange.AutoSize = true;
+            this.labelCompareSVCNRRange.Location = new System.Drawing.Point(26, 128);
+            this.labelCompareSVCNRRange.Name = "labelCompareSVCNRRange";
+            this.labelCompareSVCNRRange.Size = new System.Drawing.Size(114, 13);
+            this.labelCompareSVCNRRange.TabIndex = 5;
+            this.labelCompareSVCNRRange.Text = "Acceptable CNR error:";
             // 
             // buttonOK
             // 
@@ -213,7 +213,7 @@ namespace MultiportFirmwareUpdate
             this.Controls.Add(this.numericUpDownWaitTimeout);
             this.Controls.Add(this.buttonCancel);
             this.Controls.Add(this.buttonOK);
-            this.Controls.Add(this.label1);
+            this.Controls.Add(this.labelCompareSVCNRRange);
             this.Controls.Add(this.labelCompareSVCnt);
             this.Controls.Add(this.numericUpDownCompareSVCNRRange);
             this.Controls.Add(this.numericUpDownCompareSVCnt);
@@ -242,14 +242,11 @@ namespace MultiportFirmwareUpdate
 
             mySettings.CompareCNR_WithRef = checkBoxCompareCNR.Checked;
 
-            decimal Cmp_SVCnt = numericUpDownCompareSVCnt.Value;
-            mySettings.CompareCNR_MatchCnt = Convert.ToInt32(Cmp_SVCnt);
+            mySettings.CompareCNR_MatchCnt = Convert.ToInt32(numericUpDownCompareSVCnt.Value);
 
-            decimal Cmp_SVCNRRange = numericUpDownCompareSVCNRRange.Value;
-            mySettings.CompareCNR_MaxDeviation_dBm = Convert.ToInt32(Cmp_SVCNRRange);
+            mySettings.CompareCNR_MaxDeviation_dBm = Convert.ToInt32(numericUpDownCompareSVCNRRange.Value);
 
-            decimal Wait_Timeout = numericUpDownWaitTimeout.Value;
-            mySettings.timeoutSec = Convert.ToInt32(Wait_Timeout);
+            mySettings.timeoutSec = Convert.ToInt32(numericUpDownWaitTimeout.Value);
 
             DialogResult = DialogResult.OK;
 
